@@ -218,7 +218,7 @@ namespace WinLogAudit
                         "RDP",
                         effectiveBegin,
                         effectiveEnd,
-                        GetRemoteDesktopSessions,
+                        GetRDPSessions.GetSessions,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -227,7 +227,7 @@ namespace WinLogAudit
                         "Network",
                         effectiveBegin,
                         effectiveEnd,
-                        GetNetworkLogons,
+                        GetNetworkLogons.GetLogons,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -236,7 +236,7 @@ namespace WinLogAudit
                         "Shares",
                         effectiveBegin,
                         effectiveEnd,
-                        GetNetworkShareAccess,
+                        GetNetworkShareAccess.GetAccessEvents,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -245,7 +245,7 @@ namespace WinLogAudit
                         "Local",
                         effectiveBegin,
                         effectiveEnd,
-                        GetLocalLogons,
+                        GetLocalLogons.GetLogons,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -254,7 +254,7 @@ namespace WinLogAudit
                         "AnyDesk",
                         effectiveBegin,
                         effectiveEnd,
-                        GetAnyDeskSessions,
+                        (begin, end, onError) => GetAnyDeskSessions.GetSessions(begin, end, onError, cancellationToken),
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -263,7 +263,7 @@ namespace WinLogAudit
                         "TeamViewer",
                         effectiveBegin,
                         effectiveEnd,
-                        GetTeamViewerSessions,
+                        GetTeamViewerSessions.GetSessions,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -272,7 +272,7 @@ namespace WinLogAudit
                         "Supremo",
                         effectiveBegin,
                         effectiveEnd,
-                        GetSupremoSessions,
+                        GetSupremoSessions.GetSessions,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -281,7 +281,7 @@ namespace WinLogAudit
                         "MeshCentral",
                         effectiveBegin,
                         effectiveEnd,
-                        GetMeshCentralSessions,
+                        GetMeshCentralSessions.GetSessions,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -290,7 +290,7 @@ namespace WinLogAudit
                         "QuickAssist",
                         effectiveBegin,
                         effectiveEnd,
-                        GetQuickAssistSessions,
+                        QuickAssistWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -299,7 +299,7 @@ namespace WinLogAudit
                         "ChromeRDP",
                         effectiveBegin,
                         effectiveEnd,
-                        GetChromeRemoteDesktopSessions,
+                        ChromeRDPWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -308,7 +308,7 @@ namespace WinLogAudit
                         "RustDesk",
                         effectiveBegin,
                         effectiveEnd,
-                        GetRustDeskSessions,
+                        RustDeskWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -317,7 +317,7 @@ namespace WinLogAudit
                         "Splashtop",
                         effectiveBegin,
                         effectiveEnd,
-                        GetSplashtopSessions,
+                        SplashtopWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -326,7 +326,7 @@ namespace WinLogAudit
                         "ScreenConnect",
                         effectiveBegin,
                         effectiveEnd,
-                        GetScreenConnectSessions,
+                        ConnectWiseWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -335,7 +335,7 @@ namespace WinLogAudit
                         "VNC",
                         effectiveBegin,
                         effectiveEnd,
-                        GetVncSessions,
+                        VNCWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -344,7 +344,7 @@ namespace WinLogAudit
                         "RemoteUtils",
                         effectiveBegin,
                         effectiveEnd,
-                        GetRemoteUtilitiesSessions,
+                        RemoteUtilsWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -353,7 +353,7 @@ namespace WinLogAudit
                         "OpenSSH",
                         effectiveBegin,
                         effectiveEnd,
-                        GetOpenSshSessions,
+                        OpenSSHWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -362,7 +362,7 @@ namespace WinLogAudit
                         "PsExec",
                         effectiveBegin,
                         effectiveEnd,
-                        GetPsExecSessions,
+                        PsExecWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -371,7 +371,7 @@ namespace WinLogAudit
                         "NableTakeControl",
                         effectiveBegin,
                         effectiveEnd,
-                        GetNableTakeControlSessions,
+                        NableTakeControlWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -380,7 +380,7 @@ namespace WinLogAudit
                         "SolarWindsDameware",
                         effectiveBegin,
                         effectiveEnd,
-                        GetSolarWindsDamewareSessions,
+                        SolarWindsDamewareWrapper,
                         msg => DebugLog(msg),
                         cancellationToken);
 
@@ -505,7 +505,7 @@ namespace WinLogAudit
                             effectiveEnd);
 
                     // Build a dedicated DataTable for the Timeline tab; never write to remoteSessionsDataTable.
-                    timelineDataTable = BuildRemoteAccessTable(timelineSessions, isTimeline: true);
+                    timelineDataTable = BuildRemoteAccessTable(timelineSessions, includeSoftware: true);
                     timelineBindingSource.DataSource = timelineDataTable;
                     BindRemoteTab("Timeline", timelineBindingSource);
 
@@ -653,5 +653,334 @@ namespace WinLogAudit
             }
         }
 
+        // ===================================================================
+        // PER-SOURCE TAB BINDING
+        // ===================================================================
+
+        // The number of sources btnQuery_Click starts; it is the denominator of the progress
+        // text, so it must be kept in step when sources are added or removed.
+        private const int totalResultSources = 19;
+
+        // Progress of the running query, reset by btnQuery_Click before any source starts.
+        private int loadedSources;
+        private int lastStatusRefreshTick;
+        // Each entry is completed once its UI callback finishes, letting the final
+        // continuation know when all grids are rebuilt.
+        private List<TaskCompletionSource<bool>> pendingBindings = new List<TaskCompletionSource<bool>>();
+        private object _warningLock = new object();
+
+        /// <summary>
+        /// Binds a source's result to its tab as soon as the source's task ends. The source name is
+        /// the key the query gave RunCachedQueryAsync; it picks the table, binding source, grid and
+        /// style of that source, and tabText names the tab whose count and summary are refreshed.
+        /// </summary>
+        private void WireCachedTabLifecycle<T>(Task<List<T>> task, string sourceName, string tabText, Func<List<T>, int> countResults)
+        {
+            switch (sourceName)
+            {
+                case "Network":
+                    BindTaskResult(task as Task<List<NetworkLogon>>, "Network Logons", tabText, result =>
+                    {
+                        networkDataTable = BuildNetworkTable(result);
+                        networkBindingSource.DataSource = networkDataTable;
+                        dgvNetwork.DataSource = networkBindingSource;
+                        StyleNetworkGrid();
+                        return result.Count;
+                    });
+                    break;
+                case "Local":
+                    BindTaskResult(task as Task<List<LocalLogon>>, "Local Logons", tabText, result =>
+                    {
+                        localDataTable = BuildLocalTable(result);
+                        localBindingSource.DataSource = localDataTable;
+                        dgvLocal.DataSource = localBindingSource;
+                        StyleLocalGrid();
+                        return result.Count;
+                    });
+                    break;
+                case "RDP":
+                    BindTaskResult(task as Task<List<RDPSession>>, "RDP Sessions", tabText, result =>
+                    {
+                        rdpDataTable = BuildRDPTable(result);
+                        rdpBindingSource.DataSource = rdpDataTable;
+                        dgvRDP.DataSource = rdpBindingSource;
+                        StyleRDPGrid();
+                        return result.Count;
+                    });
+                    break;
+                case "Shares":
+                    BindTaskResult(task as Task<List<NetworkShareAccess>>, "Network Shares", tabText, result =>
+                    {
+                        sharesDataTable = BuildSharesTable(result);
+                        sharesBindingSource.DataSource = sharesDataTable;
+                        dgvShares.DataSource = sharesBindingSource;
+                        StyleSharesGrid();
+                        return result.Count;
+                    });
+                    break;
+                case "AnyDesk":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "AnyDesk Sessions", tabText, result =>
+                    {
+                        // Cast throws if any element is not a RemoteAccessSession. That exception surfaces
+                        // in BindTaskResult's catch and leaves this tab unbound.
+                        var anyDeskFiltered = DeduplicateRemoteSessions("AnyDesk", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("AnyDesk", anyDeskFiltered);
+                        anyDeskDataTable = BuildRemoteAccessTable(anyDeskFiltered, includeSoftware: false);
+                        anyDeskBindingSource.DataSource = anyDeskDataTable;
+                        dgvAnyDesk.DataSource = anyDeskBindingSource;
+                        StyleRemoteAccessGrid(dgvAnyDesk);
+                        return anyDeskFiltered.Count;
+                    });
+                    break;
+                case "TeamViewer":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "TeamViewer Sessions", tabText, result =>
+                    {
+                        var teamViewerFiltered = DeduplicateRemoteSessions("TeamViewer", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("TeamViewer", teamViewerFiltered);
+                        teamViewerDataTable = BuildRemoteAccessTable(teamViewerFiltered, includeSoftware: false);
+                        teamViewerBindingSource.DataSource = teamViewerDataTable;
+                        dgvTeamViewer.DataSource = teamViewerBindingSource;
+                        StyleRemoteAccessGrid(dgvTeamViewer);
+                        return teamViewerFiltered.Count;
+                    });
+                    break;
+                case "Supremo":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "Supremo Sessions", tabText, result =>
+                    {
+                        var supremoFiltered = DeduplicateRemoteSessions("Supremo", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("Supremo", supremoFiltered);
+                        supremoDataTable = BuildRemoteAccessTable(supremoFiltered, includeSoftware: false);
+                        supremoBindingSource.DataSource = supremoDataTable;
+                        dgvSupremo.DataSource = supremoBindingSource;
+                        StyleRemoteAccessGrid(dgvSupremo);
+                        return supremoFiltered.Count;
+                    });
+                    break;
+                case "MeshCentral":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "MeshCentral Sessions", tabText, result =>
+                    {
+                        var meshFiltered = DeduplicateRemoteSessions("MeshCentral", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("MeshCentral", meshFiltered);
+                        meshCentralDataTable = BuildRemoteAccessTable(meshFiltered, includeSoftware: false);
+                        meshCentralBindingSource.DataSource = meshCentralDataTable;
+                        dgvMeshCentral.DataSource = meshCentralBindingSource;
+                        StyleRemoteAccessGrid(dgvMeshCentral);
+                        return meshFiltered.Count;
+                    });
+                    break;
+                case "QuickAssist":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "Quick Assist Sessions", tabText, result =>
+                    {
+                        var quickAssistFiltered = DeduplicateRemoteSessions("Quick Assist", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("Quick Assist", quickAssistFiltered);
+                        quickAssistDataTable = BuildRemoteAccessTable(quickAssistFiltered, includeSoftware: false);
+                        quickAssistBindingSource.DataSource = quickAssistDataTable;
+                        // The helpdesk sources share one tab, so BindRemoteTab picks the view by source
+                        // name instead of assigning a dedicated grid.
+                        BindRemoteTab("Quick Assist", quickAssistBindingSource);
+                        return quickAssistFiltered.Count;
+                    });
+                    break;
+                case "ChromeRDP":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "Chrome RDP Sessions", tabText, result =>
+                    {
+                        var chromeRDPFiltered = DeduplicateRemoteSessions("Chrome RDP", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("Chrome RDP", chromeRDPFiltered);
+                        chromeRemoteDesktopDataTable = BuildRemoteAccessTable(chromeRDPFiltered, includeSoftware: false);
+                        chromeRemoteDesktopBindingSource.DataSource = chromeRemoteDesktopDataTable;
+                        BindRemoteTab("Chrome RDP", chromeRemoteDesktopBindingSource);
+                        return chromeRDPFiltered.Count;
+                    });
+                    break;
+                case "RustDesk":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "RustDesk Sessions", tabText, result =>
+                    {
+                        var rustDeskFiltered = DeduplicateRemoteSessions("RustDesk", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("RustDesk", rustDeskFiltered);
+                        rustDeskDataTable = BuildRemoteAccessTable(rustDeskFiltered, includeSoftware: false);
+                        rustDeskBindingSource.DataSource = rustDeskDataTable;
+                        BindRemoteTab("RustDesk", rustDeskBindingSource);
+                        return rustDeskFiltered.Count;
+                    });
+                    break;
+                case "Splashtop":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "Splashtop Sessions", tabText, result =>
+                    {
+                        var splashtopFiltered = DeduplicateRemoteSessions("Splashtop", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("Splashtop", splashtopFiltered);
+                        splashtopDataTable = BuildRemoteAccessTable(splashtopFiltered, includeSoftware: false);
+                        splashtopBindingSource.DataSource = splashtopDataTable;
+                        BindRemoteTab("Splashtop", splashtopBindingSource);
+                        return splashtopFiltered.Count;
+                    });
+                    break;
+                case "ScreenConnect":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "ScreenConnect Sessions", tabText, result =>
+                    {
+                        var connectWiseFiltered = DeduplicateRemoteSessions("ScreenConnect", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("ScreenConnect", connectWiseFiltered);
+                        connectWiseControlDataTable = BuildRemoteAccessTable(connectWiseFiltered, includeSoftware: false);
+                        connectWiseControlBindingSource.DataSource = connectWiseControlDataTable;
+                        BindRemoteTab("ScreenConnect", connectWiseControlBindingSource);
+                        return connectWiseFiltered.Count;
+                    });
+                    break;
+                case "VNC":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "VNC Sessions", tabText, result =>
+                    {
+                        var vncFiltered = DeduplicateRemoteSessions("VNC", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("VNC", vncFiltered);
+                        vncDataTable = BuildRemoteAccessTable(vncFiltered, includeSoftware: false);
+                        vncBindingSource.DataSource = vncDataTable;
+                        BindRemoteTab("VNC", vncBindingSource);
+                        return vncFiltered.Count;
+                    });
+                    break;
+                case "RemoteUtils":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "Remote Utilities Sessions", tabText, result =>
+                    {
+                        var remoteUtilitiesFiltered = DeduplicateRemoteSessions("Remote Utils", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("Remote Utils", remoteUtilitiesFiltered);
+                        remoteUtilitiesDataTable = BuildRemoteAccessTable(remoteUtilitiesFiltered, includeSoftware: false);
+                        remoteUtilitiesBindingSource.DataSource = remoteUtilitiesDataTable;
+                        BindRemoteTab("Remote Utils", remoteUtilitiesBindingSource);
+                        return remoteUtilitiesFiltered.Count;
+                    });
+                    break;
+                case "OpenSSH":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "OpenSSH Sessions", tabText, result =>
+                    {
+                        var openSSHFiltered = DeduplicateRemoteSessions("OpenSSH", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("OpenSSH", openSSHFiltered);
+                        openSSHDataTable = BuildRemoteAccessTable(openSSHFiltered, includeSoftware: false);
+                        openSSHBindingSource.DataSource = openSSHDataTable;
+                        BindRemoteTab("OpenSSH", openSSHBindingSource);
+                        return openSSHFiltered.Count;
+                    });
+                    break;
+                case "PsExec":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "PsExec Sessions", tabText, result =>
+                    {
+                        var psExecFiltered = DeduplicateRemoteSessions("PsExec", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("PsExec", psExecFiltered);
+                        psExecDataTable = BuildRemoteAccessTable(psExecFiltered, includeSoftware: false);
+                        psExecBindingSource.DataSource = psExecDataTable;
+                        BindRemoteTab("PsExec", psExecBindingSource);
+                        return psExecFiltered.Count;
+                    });
+                    break;
+                case "NableTakeControl":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "N-able Take Control Sessions", tabText, result =>
+                    {
+                        var nableTakeControlFiltered = DeduplicateRemoteSessions("N-able Take Control", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("N-able Take Control", nableTakeControlFiltered);
+                        nableTakeControlDataTable = BuildRemoteAccessTable(nableTakeControlFiltered, includeSoftware: false);
+                        nableTakeControlBindingSource.DataSource = nableTakeControlDataTable;
+                        BindRemoteTab("N-able Take Control", nableTakeControlBindingSource);
+                        return nableTakeControlFiltered.Count;
+                    });
+                    break;
+                case "SolarWindsDameware":
+                    BindTaskResult(task as Task<List<RemoteAccessSession>>, "SolarWinds Dameware Sessions", tabText, result =>
+                    {
+                        var solarFiltered = DeduplicateRemoteSessions("SolarWinds Dameware", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        DebugLogEvidenceSummary("SolarWinds Dameware", solarFiltered);
+                        solarWindsDamewareDataTable = BuildRemoteAccessTable(solarFiltered, includeSoftware: false);
+                        solarWindsDamewareBindingSource.DataSource = solarWindsDamewareDataTable;
+                        BindRemoteTab("SolarWinds Dameware", solarWindsDamewareBindingSource);
+                        return solarFiltered.Count;
+                    });
+                    break;
+                default:
+                    // A source without a tab of its own is only counted.
+                    BindTaskResult(task, sourceName, tabText, countResults);
+                    break;
+            }
+        }
+
+        // This runs only on the UI thread, from BeginInvoke callbacks. Because of that,
+        // loadedSources and lastStatusRefreshTick are changed without a lock.
+        private void ShowSourceLoadedCount(string sourceName, string tabText, int count)
+        {
+            loadedSources++;
+            DebugLog($"✓ {sourceName}: {count} result(s) loaded ({loadedSources}/{totalResultSources}).", false);
+
+            // Throttle the status refresh to keep the UI responsive while sources finish.
+            int now = Environment.TickCount;
+            // This limits status-bar writes to one every 250 ms. The last source always
+            // refreshes, so the final count is shown. For example, ten sources landing within
+            // 100 ms cause one refresh, plus the final one. The int subtraction still gives
+            // the right elapsed time when TickCount wraps.
+            if (now - lastStatusRefreshTick >= 250 || loadedSources == totalResultSources)
+            {
+                toolStripStatusMessage.Text = $"Loading... {loadedSources}/{totalResultSources} sources completed";
+                toolStripStatusMessage.ForeColor = AccentBlue;
+                lastStatusRefreshTick = now;
+            }
+        }
+
+        private void BindTaskResult<T>(Task<List<T>> t, string sourceName, string tabText, Func<List<T>, int> bindAndCount)
+        {
+            // The running query's token, taken when the source is wired, before any await.
+            CancellationToken cancellationToken = _queryCancellation?.Token ?? CancellationToken.None;
+            // CancellationToken.None is used so the continuation always runs and can check
+            // cancellation itself. A cancelled token would otherwise skip it without a trace.
+            t.ContinueWith(_ =>
+            {
+                // Only sources whose task ran to completion are bound and counted. A faulted
+                // or cancelled source gets no grid update and never adds to the loaded count,
+                // so the progress figure can stop below the total.
+                if (t.Status != TaskStatus.RanToCompletion || cancellationToken.IsCancellationRequested) return;
+
+                // Avoid invoking work onto a UI thread that is exiting. This ContinueWith runs on the thread pool.
+                if (this.IsDisposed || !this.IsHandleCreated) return;
+
+                var completion = new TaskCompletionSource<bool>();
+
+                // Several continuations run at once on pool threads, and the final
+                // continuation reads this list too, so every access goes through the same
+                // lock.
+                lock (pendingBindings)
+                {
+                    pendingBindings.Add(completion);
+                }
+
+                this.BeginInvoke(new Action(() =>
+                {
+                    try
+                    {
+                        if (cancellationToken.IsCancellationRequested) return;
+
+                        // A null list from a source is treated as empty, so the grid is
+                        // rebuilt with zero rows instead of throwing.
+                        var result = t.Result ?? new List<T>();
+                        // Any exception from building or styling a grid is caught below and
+                        // logged for this source only. The other sources still bind.
+                        int count = bindAndCount(result);
+                        ShowSourceLoadedCount(sourceName, tabText, count);
+                    }
+                    catch (Exception ex)
+                    {
+                        DebugLog($"⚠ Partial UI update failed for {sourceName}: {ex.Message}", false);
+                    }
+                    finally
+                    {
+                        // This runs on every path: an early return on cancellation, a normal
+                        // bind, or a failed bind. It makes sure the final continuation never
+                        // waits the full timeout for a binding that has already ended.
+                        completion.TrySetResult(true);
+                    }
+                }));
+            }, System.Threading.CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+        }
+
+        // A warning caused by missing rights: EventLogReaderHelper reports a denied channel as
+        // "Access denied to channel '...'. Run as administrator."
+        private static bool IsPermissionWarning(string warning)
+        {
+            return !string.IsNullOrEmpty(warning)
+                && (warning.IndexOf("access denied", StringComparison.OrdinalIgnoreCase) >= 0
+                    || warning.IndexOf("administrator", StringComparison.OrdinalIgnoreCase) >= 0);
+        }
     }
 }

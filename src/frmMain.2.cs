@@ -125,7 +125,11 @@ namespace WinLogAudit
             Resize -= FrmMain_Resize;
             Resize += FrmMain_Resize;
             // Placeholder cue for filter textbox
-            SendMessage(txtFilter.Handle, EM_SETCUEBANNER, IntPtr.Zero, "Type to filter...");
+            try
+            {
+                SendMessage(txtFilter.Handle, EM_SETCUEBANNER, IntPtr.Zero, "Type to filter...");
+            }
+            catch { /* the cue banner is best-effort: user32 is absent outside Windows */ }
             // Initialise empty tables
             InitializeEmptyTables();
             UpdateAllTabInfos();
@@ -433,6 +437,17 @@ namespace WinLogAudit
             Action<string> onError,
             CancellationToken cancellationToken)
         {
+            // What a source reports through onError is also kept, under the warning lock, for the
+            // summary and the permission dialog shown when the query ends.
+            Action<string> reportAndKeep = message =>
+            {
+                onError?.Invoke(message);
+                lock (_warningLock)
+                {
+                    _recentWarnings.Add(message);
+                }
+            };
+
             return Task.Run(() =>
             {
                 // The cancellation check comes first, so a cancelled query neither reads the cache
@@ -460,7 +475,7 @@ namespace WinLogAudit
 
                 try
                 {
-                    result = loader(begin, end, onError);
+                    result = loader(begin, end, reportAndKeep);
                 }
                 catch
                 {
@@ -480,7 +495,7 @@ namespace WinLogAudit
                 // result.Count below safe to read.
                 int originalCount = result?.Count ?? 0;
                 // Enforce the global result ceiling on every source, then cache.
-                result = ApplyResultLimit(result, sourceName, onError);
+                result = ApplyResultLimit(result, sourceName, reportAndKeep);
                 StoreCachedResult(sourceName, begin, end, result);
 
                 string truncatedNote = originalCount > result.Count
@@ -714,6 +729,74 @@ namespace WinLogAudit
                 DebugLog($"[{helperName}] Dedup removed {removed} duplicate records ({sessions.Count} -> {results.Count}).");
 
             return results;
+        }
+
+        // Identity of a remote-tool record for deduplication: the same tool, times, peer, user,
+        // status and text. Records read twice, e.g. from a log file that a folder scan also
+        // matches, share one key; registry evidence without times stays apart through its text.
+        private static string BuildRemoteSessionDedupKey(RemoteAccessSession session)
+        {
+            return string.Join("|",
+                session.Software ?? string.Empty,
+                session.StartTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? string.Empty,
+                session.EndTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? string.Empty,
+                session.RemoteId ?? string.Empty,
+                session.RemoteIpAddress ?? string.Empty,
+                session.UserName ?? string.Empty,
+                session.Status ?? string.Empty,
+                session.IsFailedAttempt ? "failed" : string.Empty,
+                session.Details ?? string.Empty);
+        }
+
+        // Of two records with one key, the one that carries more of the fields shown in the grid
+        // is kept; a tie keeps the record seen first.
+        private static int GetRemoteSessionScore(RemoteAccessSession session)
+        {
+            string[] fields =
+            {
+                session.RemoteHostName, session.RemotePort, session.ConnectionType, session.Direction,
+                session.LocalUserName, session.SessionId, session.AuthenticationType, session.RemoteOS,
+                session.RemoteVersion, session.BytesTransferred, session.LogSource, session.MachineName,
+                session.EvidenceFilePath
+            };
+            int score = fields.Count(f => !string.IsNullOrWhiteSpace(f));
+            if (session.EventId.HasValue) score++;
+            return score;
+        }
+
+        // Verbose trace of where a tool's records came from: records per log source and the
+        // number of distinct evidence files.
+        private void DebugLogEvidenceSummary(string software, List<RemoteAccessSession> sessions)
+        {
+            if (sessions == null || sessions.Count == 0)
+                return;
+
+            var bySource = sessions
+                .GroupBy(s => string.IsNullOrWhiteSpace(s.LogSource) ? "unknown" : s.LogSource)
+                .Select(g => g.Key + "=" + g.Count());
+            int files = sessions
+                .Where(s => !string.IsNullOrWhiteSpace(s.EvidenceFilePath))
+                .Select(s => s.EvidenceFilePath)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .Count();
+            DebugLogVerbose($"[{software}] Evidence: {string.Join(", ", bySource)}; {files} evidence file(s).");
+        }
+
+        // True when the process runs with administrator rights (root under Mono), which the
+        // Security channel needs.
+        private static bool IsElevated()
+        {
+            try
+            {
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                {
+                    return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+                }
+            }
+            catch
+            {
+                return false;
+            }
         }
     }
 }

@@ -19,7 +19,7 @@ namespace WinLogAudit.Helpers
             // 1. Read Event Log
             try
             {
-                EventLogReaderHelper.ForEachEvent("Application", "*[System[Provider[@Name='AnyDesk']]]", start, end, record =>
+                EventLogReaderHelper.ForEachEvent("Application", "Provider[@Name='AnyDesk']", start, end, record =>
                 {
                     var session = new RemoteAccessSession
                     {

@@ -30,7 +30,7 @@ namespace WinLogAudit.Helpers
                 // or not its text names a connect.
                 EventLogReaderHelper.ForEachEvent(
                     "Application",
-                    "*[System[Provider[@Name='MeshAgent' or @Name='MeshCentral']]]",
+                    "Provider[@Name='MeshAgent' or @Name='MeshCentral']",
                     start,
                     end,
                     record =>

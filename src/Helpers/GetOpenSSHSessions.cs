@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using WinLogAudit.Models;
+using WinLogAudit.Parsers;
+
+namespace WinLogAudit.Helpers
+{
+    /// <summary>
+    /// Collects OpenSSH server evidence from the OpenSSH/Operational and OpenSSH/Admin event
+    /// channels and from sshd's own log files. Both sources carry the same sshd messages, so one
+    /// parser reads them; connects and disconnects are then paired and kept in the requested
+    /// period.
+    /// </summary>
+    internal static class GetOpenSSHSessions
+    {
+        private const string Software = "OpenSSH";
+
+        private static readonly string[] Channels = { "OpenSSH/Operational", "OpenSSH/Admin" };
+
+        // "Accepted password for bob from 10.0.0.5 port 50022 ssh2"
+        private static readonly Regex RegexAccepted = new Regex(@"\bAccepted\s+(\S+)\s+for\s+(\S+)\s+from\s+(\S+)\s+port\s+(\d+)", RegexOptions.Compiled);
+        // "Failed password for invalid user bob from 10.0.0.5 port 50022 ssh2"; the "invalid
+        // user" marker is dropped so the user name is what the client tried.
+        private static readonly Regex RegexFailed = new Regex(@"\bFailed\s+(\S+)\s+for\s+(?:invalid user\s+)?(\S+)\s+from\s+(\S+)\s+port\s+(\d+)", RegexOptions.Compiled);
+        // "Disconnected from user bob 10.0.0.5 port 50022"
+        private static readonly Regex RegexDisconnectedUser = new Regex(@"\bDisconnected from user\s+(\S+)\s+(\S+)\s+port\s+(\d+)", RegexOptions.Compiled);
+        // "Received disconnect from 10.0.0.5 port 50022:11: disconnected by user"
+        private static readonly Regex RegexReceivedDisconnect = new Regex(@"\bReceived disconnect from\s+(\S+)\s+port\s+(\d+)", RegexOptions.Compiled);
+
+        public static List<RemoteAccessSession> Get(DateTime start, DateTime end, Action<string> onWarning)
+        {
+            var sessions = new List<RemoteAccessSession>();
+
+            // Event channels: the sshd message is in the "payload" data field; the rendered
+            // description is used when that field is missing.
+            try
+            {
+                EventLogReaderHelper.ForEachEvent(Channels, "Provider[@Name='OpenSSH']", start, end, record =>
+                {
+                    if (!record.TimeCreated.HasValue) return;
+
+                    string message = EventLogReaderHelper.GetEventDataValue(record, "payload");
+                    if (string.IsNullOrWhiteSpace(message)) message = EventLogReaderHelper.GetSafeEventDescription(record);
+
+                    var session = ParseSshdMessage(message);
+                    if (session == null) return;
+
+                    if (session.Status == "Disconnected")
+                        session.EndTime = record.TimeCreated.Value;
+                    else
+                        session.StartTime = record.TimeCreated.Value;
+
+                    session.Software = Software;
+                    session.EventId = record.Id;
+                    session.LogSource = record.LogName ?? "OpenSSH EventLog";
+                    session.MachineName = record.MachineName ?? Environment.MachineName;
+                    session.Details = message.Trim();
+                    session.SessionId = Guid.NewGuid().ToString();
+                    sessions.Add(session);
+                }, onWarning);
+            }
+            catch (Exception ex)
+            {
+                onWarning?.Invoke("[OpenSSH] Error reading OpenSSH event channels: " + ex.Message);
+            }
+
+            // sshd log files, read line by line with the same parser.
+            try
+            {
+                var reader = new TextLogSessionReader(Software,
+                    new[] { TextLogSessionReader.FolderUnder(Environment.SpecialFolder.CommonApplicationData, "ssh", "logs") },
+                    new[] { "sshd*.log" },
+                    ParseSshdMessage);
+                sessions.AddRange(reader.GetSessions(start, end, onWarning));
+            }
+            catch (Exception ex)
+            {
+                onWarning?.Invoke("[OpenSSH] Error reading log files: " + ex.Message);
+            }
+
+            var paired = SessionCorrelator.PairDisconnects(sessions);
+            return SessionCorrelator.TrimToRange(paired, start, end);
+        }
+
+        /// <summary>
+        /// Reads one sshd message (a log line or an event payload) into an entry without times:
+        /// Status "Connected" for an accepted login, "Failed" for a failed one and "Disconnected"
+        /// for either disconnect message. Any other message gives null. SessionKey is "ip:port",
+        /// one TCP connection, so a disconnect pairs only with the login of its own connection.
+        /// </summary>
+        internal static RemoteAccessSession ParseSshdMessage(string message)
+        {
+            if (string.IsNullOrEmpty(message)) return null;
+
+            var m = RegexAccepted.Match(message);
+            if (m.Success)
+            {
+                return new RemoteAccessSession
+                {
+                    Software = Software,
+                    AuthenticationType = m.Groups[1].Value,
+                    UserName = m.Groups[2].Value,
+                    RemoteIpAddress = m.Groups[3].Value,
+                    RemotePort = m.Groups[4].Value,
+                    SessionKey = m.Groups[3].Value + ":" + m.Groups[4].Value,
+                    Status = "Connected"
+                };
+            }
+
+            m = RegexFailed.Match(message);
+            if (m.Success)
+            {
+                return new RemoteAccessSession
+                {
+                    Software = Software,
+                    AuthenticationType = m.Groups[1].Value,
+                    UserName = m.Groups[2].Value,
+                    RemoteIpAddress = m.Groups[3].Value,
+                    RemotePort = m.Groups[4].Value,
+                    SessionKey = m.Groups[3].Value + ":" + m.Groups[4].Value,
+                    IsFailedAttempt = true,
+                    Status = "Failed"
+                };
+            }
+
+            m = RegexDisconnectedUser.Match(message);
+            if (m.Success)
+            {
+                return new RemoteAccessSession
+                {
+                    Software = Software,
+                    UserName = m.Groups[1].Value,
+                    RemoteIpAddress = m.Groups[2].Value,
+                    RemotePort = m.Groups[3].Value,
+                    SessionKey = m.Groups[2].Value + ":" + m.Groups[3].Value,
+                    Status = "Disconnected"
+                };
+            }
+
+            m = RegexReceivedDisconnect.Match(message);
+            if (m.Success)
+            {
+                return new RemoteAccessSession
+                {
+                    Software = Software,
+                    RemoteIpAddress = m.Groups[1].Value,
+                    RemotePort = m.Groups[2].Value,
+                    SessionKey = m.Groups[1].Value + ":" + m.Groups[2].Value,
+                    Status = "Disconnected"
+                };
+            }
+
+            return null;
+        }
+    }
+}
