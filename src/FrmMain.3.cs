@@ -252,6 +252,8 @@ namespace WinLogAudit {
                 }
 
                 default:
+                    // A text filter left on the binding source would also apply to the regex copy.
+                    try { bs.RemoveFilter(); } catch { }
                     return ApplyRegexFilter(grid, bs, dt, filter, deadline);
             }
         }

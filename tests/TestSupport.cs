@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -107,15 +108,36 @@ namespace WinLogAudit.Tests
     /// </summary>
     internal static class FormHarness
     {
+        // Mono's WinForms marshals every BeginInvoke and await through controls of the first
+        // thread that made one, so all form tests share one UI thread, as the program has one.
+        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            var work = new BlockingCollection<Action>();
+            var thread = new Thread(() =>
+            {
+                foreach (Action action in work.GetConsumingEnumerable())
+                    action();
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
         public static void Run(Action<FrmMain> test)
         {
             Exception failure = null;
-            var thread = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            UiWork.Add(() =>
             {
                 try
                 {
                     using (var form = new FrmMain())
                     {
+                        // As Application.Run does, so the query's awaits resume on this thread.
+                        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                         form.Show();
                         Application.DoEvents();
                         try { test(form); }
@@ -126,10 +148,12 @@ namespace WinLogAudit.Tests
                 {
                     failure = ex;
                 }
+                finally
+                {
+                    done.Set();
+                }
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "the form test did not finish");
+            Assert.True(done.Wait(TimeSpan.FromMinutes(3)), "the form test did not finish");
             if (failure != null)
                 throw new Exception("Form test failed: " + failure.Message, failure);
         }
