@@ -95,63 +95,39 @@ namespace WinLogAudit.Helpers
 
             var m = RegexAccepted.Match(message);
             if (m.Success)
-            {
-                return new RemoteAccessSession
-                {
-                    Software = Software,
-                    AuthenticationType = m.Groups[1].Value,
-                    UserName = m.Groups[2].Value,
-                    RemoteIpAddress = m.Groups[3].Value,
-                    RemotePort = m.Groups[4].Value,
-                    SessionKey = m.Groups[3].Value + ":" + m.Groups[4].Value,
-                    Status = "Connected"
-                };
-            }
+                return Entry("Connected", m.Groups[2].Value, m.Groups[3].Value, m.Groups[4].Value, m.Groups[1].Value);
 
             m = RegexFailed.Match(message);
             if (m.Success)
             {
-                return new RemoteAccessSession
-                {
-                    Software = Software,
-                    AuthenticationType = m.Groups[1].Value,
-                    UserName = m.Groups[2].Value,
-                    RemoteIpAddress = m.Groups[3].Value,
-                    RemotePort = m.Groups[4].Value,
-                    SessionKey = m.Groups[3].Value + ":" + m.Groups[4].Value,
-                    IsFailedAttempt = true,
-                    Status = "Failed"
-                };
+                var failed = Entry("Failed", m.Groups[2].Value, m.Groups[3].Value, m.Groups[4].Value, m.Groups[1].Value);
+                failed.IsFailedAttempt = true;
+                return failed;
             }
 
             m = RegexDisconnectedUser.Match(message);
             if (m.Success)
-            {
-                return new RemoteAccessSession
-                {
-                    Software = Software,
-                    UserName = m.Groups[1].Value,
-                    RemoteIpAddress = m.Groups[2].Value,
-                    RemotePort = m.Groups[3].Value,
-                    SessionKey = m.Groups[2].Value + ":" + m.Groups[3].Value,
-                    Status = "Disconnected"
-                };
-            }
+                return Entry("Disconnected", m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value, null);
 
             m = RegexReceivedDisconnect.Match(message);
             if (m.Success)
-            {
-                return new RemoteAccessSession
-                {
-                    Software = Software,
-                    RemoteIpAddress = m.Groups[1].Value,
-                    RemotePort = m.Groups[2].Value,
-                    SessionKey = m.Groups[1].Value + ":" + m.Groups[2].Value,
-                    Status = "Disconnected"
-                };
-            }
+                return Entry("Disconnected", null, m.Groups[1].Value, m.Groups[2].Value, null);
 
             return null;
+        }
+
+        private static RemoteAccessSession Entry(string status, string user, string ip, string port, string method)
+        {
+            return new RemoteAccessSession
+            {
+                Software = Software,
+                Status = status,
+                UserName = user,
+                RemoteIpAddress = ip,
+                RemotePort = port,
+                SessionKey = ip + ":" + port,
+                AuthenticationType = method
+            };
         }
     }
 }

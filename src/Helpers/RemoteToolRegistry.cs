@@ -120,7 +120,7 @@ namespace WinLogAudit.Helpers
                             sessions.Add(new RemoteAccessSession
                             {
                                 Software = software,
-                                Details = $"{valName}: {FormatValue(val)}",
+                                Details = $"{valName}: {val}",
                                 LogSource = "Registry",
                                 Status = "EvidenceOnly"
                             });
@@ -136,25 +136,6 @@ namespace WinLogAudit.Helpers
             {
                 onWarning?.Invoke($"[{software}] Error reading registry key {displayPath}: {ex.Message}");
             }
-        }
-
-        /// <summary>
-        /// Multi-string values are joined with "; " and binary values shown as hex bytes, so
-        /// neither appears as its .NET type name.
-        /// </summary>
-        private static string FormatValue(object val)
-        {
-            var strings = val as string[];
-            if (strings != null)
-            {
-                return string.Join("; ", strings);
-            }
-            var bytes = val as byte[];
-            if (bytes != null)
-            {
-                return BitConverter.ToString(bytes);
-            }
-            return val.ToString();
         }
     }
 }
