@@ -62,7 +62,10 @@ namespace WinLogAudit.Models
         public string Elevation { get; set; } = string.Empty;
 
         /// <summary>Human readable description of the logon type.</summary>
-        public string DisplayLogonType => LogonType?.ToString() switch
+        public string DisplayLogonType => FormatLogonType(LogonType);
+
+        /// <summary>Human readable description of a 4624 logon type code, shared by the logon models.</summary>
+        internal static string FormatLogonType(Nullable<int> logonType) => logonType?.ToString() switch
         {
             "2" => "Interactive (2)",
             "3" => "Network (3)",
@@ -75,7 +78,7 @@ namespace WinLogAudit.Models
             "11" => "CachedInteractive (11)",
             "12" => "CachedRemoteInteractive (12)",
             "13" => "CachedUnlock (13)",
-            _ => LogonType.HasValue ? $"Type {LogonType.Value}" : string.Empty
+            _ => logonType.HasValue ? $"Type {logonType.Value}" : string.Empty
         };
 
         /// <summary>Friendly category (normalized) for logon type.</summary>

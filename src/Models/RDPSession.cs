@@ -117,20 +117,6 @@ namespace WinLogAudit.Models
         }
 
         /// <summary>Human readable description of the logon type.</summary>
-        public string DisplayLogonType => LogonType?.ToString() switch
-        {
-            "2" => "Interactive (2)",
-            "3" => "Network (3)",
-            "4" => "Batch (4)",
-            "5" => "Service (5)",
-            "7" => "Unlock (7)",
-            "8" => "NetworkCleartext (8)",
-            "9" => "NewCredentials (9)",
-            "10" => "RemoteInteractive (10)",
-            "11" => "CachedInteractive (11)",
-            "12" => "CachedRemoteInteractive (12)",
-            "13" => "CachedUnlock (13)",
-            _ => LogonType.HasValue ? $"Type {LogonType.Value}" : string.Empty
-        };
+        public string DisplayLogonType => LocalLogon.FormatLogonType(LogonType);
     }
 }
