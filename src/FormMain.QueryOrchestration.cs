@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -975,12 +976,26 @@ namespace WinLogAudit
         }
 
         // A warning caused by missing rights: EventLogReaderHelper reports a denied channel as
-        // "Access denied to channel '...'. Run as administrator."
+        // "Access denied to channel '...'. Run as administrator." The bare word "administrator"
+        // is not enough, since a user name or a path under C:\Users\Administrator can hold it.
         private static bool IsPermissionWarning(string warning)
         {
             return !string.IsNullOrEmpty(warning)
                 && (warning.IndexOf("access denied", StringComparison.OrdinalIgnoreCase) >= 0
-                    || warning.IndexOf("administrator", StringComparison.OrdinalIgnoreCase) >= 0);
+                    || warning.IndexOf("run as administrator", StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        // A message that says something could not be read: EventLogReaderHelper's channel
+        // messages, and the "Error …", "Erro …", "Failed …" and "Parse error …" messages of the
+        // helpers and of SafeExecuteHelper, after their "[Source] " tag. The sources send their
+        // log lines ("[RDP] Type-3 enrichment: …") through the same callback; those are no warnings.
+        private static readonly Regex ReadWarningPattern = new Regex(
+            @"^(?:\[[^\]]*\]\s*)?(?:Error|Erro|Failed|Parse error|Unexpected error|Access denied|Log channel '.*' (?:does not exist|not found))\b",
+            RegexOptions.Compiled);
+
+        private static bool IsReadWarning(string message)
+        {
+            return !string.IsNullOrEmpty(message) && ReadWarningPattern.IsMatch(message);
         }
     }
 }

@@ -438,10 +438,12 @@ namespace WinLogAudit
             CancellationToken cancellationToken)
         {
             // What a source reports through onError is also kept, under the warning lock, for the
-            // summary and the permission dialog shown when the query ends.
+            // summary and the permission dialog shown when the query ends, when it says that
+            // something could not be read; the sources' log lines only reach onError.
             Action<string> reportAndKeep = message =>
             {
                 onError?.Invoke(message);
+                if (!IsReadWarning(message)) return;
                 lock (_warningLock)
                 {
                     _recentWarnings.Add(message);
@@ -522,7 +524,7 @@ namespace WinLogAudit
             }
             catch (Exception ex)
             {
-                string message = $"{helperName}: {ex.Message}";
+                string message = $"[{helperName}] Error: {ex.Message}";
                 DebugLog($"✗ {message}");
                 onError(message);
                 return new List<RemoteAccessSession>();

@@ -46,11 +46,16 @@ namespace WinLogAudit.Tests
         }
 
         [Fact]
-        public void Query_FillsRdpNetworkAndTimelineTabs()
+        public void Query_FillsRdpNetworkAndTimelineTabsAndEndsWithoutWarnings()
         {
             using (var folder = new TestFolder())
             {
                 WriteTwoLogons(folder);
+                // Every other channel the sources read is there too, so nothing fails to be read.
+                foreach (string channel in new[] { "Application", "OpenSSH/Operational", "OpenSSH/Admin",
+                    "Microsoft-Windows-TerminalServices-LocalSessionManager/Operational",
+                    "Microsoft-Windows-TerminalServices-RemoteConnectionManager/Operational" })
+                    folder.WriteChannel(channel);
                 FormHarness.Run(form =>
                 {
                     FormHarness.RunQuery(form);
@@ -65,7 +70,9 @@ namespace WinLogAudit.Tests
                     Assert.Contains("Network", software);
 
                     // The summary names the counts, and the tab buttons carry them after the reorder.
-                    Assert.Contains("RDP: 1", FormHarness.Get<Label>(form, "lblStatus").Text);
+                    string status = FormHarness.Get<Label>(form, "lblStatus").Text;
+                    Assert.Contains("RDP: 1", status);
+                    Assert.DoesNotContain("warning", status);
                     var tabs = FormHarness.Get<List<TabButton>>(form, "tabButtons");
                     Assert.Equal(1, tabs.Single(t => t.Text == "RDP Sessions").LogCount);
                     Assert.Equal("Query", FormHarness.Get<Button>(form, "btnQuery").Text);

@@ -32,7 +32,10 @@ namespace WinLogAudit.Tests
                 RDPSession session = Assert.Single(GetRDPSessions.GetSessions(From, Now));
                 Assert.Equal("alice", session.UserName);
                 Assert.Equal("10.0.0.5", session.ClientIpAddress);
+                Assert.Equal(HourAgo.AddMinutes(20), session.DisconnectTime.Value, TimeSpan.FromSeconds(1));
                 Assert.NotNull(session.LogoffTime);
+                // The status dgvRDP_CellFormatting styles for a session that ended.
+                Assert.Equal("Closed", session.Status);
                 Assert.Equal("RemoteInteractive (10)", session.DisplayLogonType);
             }
         }
@@ -90,7 +93,7 @@ namespace WinLogAudit.Tests
         }
 
         [Fact]
-        public void PsExec_GroupsServicePipeAccessIntoOneSession()
+        public void PsExec_GroupsServicePipeAccessIntoOneSessionAndKeepsTheServiceStart()
         {
             using (var folder = new TestFolder())
             {
@@ -100,9 +103,19 @@ namespace WinLogAudit.Tests
                 folder.WriteChannel("Security",
                     Evt.Security(5145, HourAgo, pipe("PSEXESVC-WS01-4242-stdin", 0)),
                     Evt.Security(5145, HourAgo.AddMinutes(3), pipe("PSEXESVC-WS01-4242-stdout", 3)),
-                    Evt.Security(5145, HourAgo, "SubjectUserName", "eve", "ShareName", "\\\\*\\IPC$", "RelativeTargetName", "srvsvc", "IpAddress", "10.3.3.3"));
+                    Evt.Security(5145, HourAgo, "SubjectUserName", "eve", "ShareName", "\\\\*\\IPC$", "RelativeTargetName", "srvsvc", "IpAddress", "10.3.3.3"),
+                    // The service control manager starts PSEXESVC.exe as SYSTEM, with no target user.
+                    Evt.Security(4688, HourAgo.AddMinutes(1), "SubjectUserSid", "S-1-5-18", "SubjectUserName", "SRV01$",
+                        "SubjectDomainName", "CORP", "SubjectLogonId", "0x3e7", "NewProcessName", "C:\\Windows\\PSEXESVC.exe",
+                        "TargetUserSid", "S-1-0-0", "TargetUserName", "-", "TargetDomainName", "-", "TargetLogonId", "0x0"));
 
-                RemoteAccessSession session = Assert.Single(GetPsExecSessions.GetSessions(From, Now, null));
+                List<RemoteAccessSession> sessions = GetPsExecSessions.GetSessions(From, Now, null);
+                Assert.Equal(2, sessions.Count);
+                RemoteAccessSession service = sessions.Single(s => s.Details == "4688 C:\\Windows\\PSEXESVC.exe");
+                Assert.Equal("CORP\\SRV01$", service.UserName);
+                Assert.Equal(HourAgo.AddMinutes(1), service.StartTime.Value, TimeSpan.FromSeconds(1));
+
+                RemoteAccessSession session = sessions.Single(s => s != service);
                 Assert.Equal("WS01", session.RemoteHostName);
                 Assert.Equal("10.3.3.3", session.RemoteIpAddress);
                 Assert.Contains("eve", session.UserName);
@@ -131,7 +144,7 @@ namespace WinLogAudit.Tests
         }
 
         [Fact]
-        public void OpenSsh_ReadsSshdMessagesFromTheOperationalChannel()
+        public void OpenSsh_ReadsSshdMessagesFromTheOperationalChannelWithOneRowPerConnection()
         {
             using (var folder = new TestFolder())
             {
@@ -139,10 +152,14 @@ namespace WinLogAudit.Tests
                 folder.WriteChannel("OpenSSH/Operational",
                     Evt.Make("OpenSSH/Operational", "OpenSSH", 4, HourAgo, null, sshd("Accepted password for dave from 10.2.2.2 port 50022 ssh2")),
                     Evt.Make("OpenSSH/Operational", "OpenSSH", 4, HourAgo.AddMinutes(1), null, sshd("Failed password for invalid user root from 10.9.9.9 port 40000 ssh2")),
-                    Evt.Make("OpenSSH/Operational", "OpenSSH", 4, HourAgo.AddMinutes(5), null, sshd("Received disconnect from 10.2.2.2 port 50022:11: disconnected by user")));
+                    Evt.Make("OpenSSH/Operational", "OpenSSH", 4, HourAgo.AddMinutes(5), null, sshd("Received disconnect from 10.2.2.2 port 50022:11: disconnected by user")),
+                    // sshd's second line for the same connection; it makes no row of its own.
+                    Evt.Make("OpenSSH/Operational", "OpenSSH", 4, HourAgo.AddMinutes(5), null, sshd("Disconnected from user dave 10.2.2.2 port 50022")));
 
                 List<RemoteAccessSession> sessions = GetOpenSSHSessions.Get(From, Now, null);
+                Assert.Equal(2, sessions.Count);
                 RemoteAccessSession dave = sessions.Single(s => s.UserName == "dave");
+                Assert.Equal("50022", dave.RemotePort);
                 Assert.Equal("password", dave.AuthenticationType);
                 Assert.Equal(TimeSpan.FromMinutes(5), dave.Duration);
                 RemoteAccessSession failed = sessions.Single(s => s.IsFailedAttempt);
@@ -218,7 +235,7 @@ namespace WinLogAudit.Tests
         }
 
         [Fact]
-        public void Warnings_AccessDeniedCountsAsAPermissionWarningAndAMissingChannelDoesNot()
+        public void Warnings_ReadFailuresAreKeptAndOnlyAccessDeniedIsAPermissionWarning()
         {
             using (var folder = new TestFolder())
             {
@@ -232,8 +249,22 @@ namespace WinLogAudit.Tests
                 GetOpenSSHSessions.Get(From, Now, warnings.Add);
 
                 Func<string, bool> isPermission = w => (bool)FormHarness.Call(null, "IsPermissionWarning", w);
-                Assert.Contains(warnings, w => w.StartsWith("Access denied to channel 'Security'") && isPermission(w));
-                Assert.Contains(warnings, w => w.Contains("OpenSSH/Operational") && !isPermission(w));
+                Func<string, bool> isWarning = w => (bool)FormHarness.Call(null, "IsReadWarning", w);
+                Assert.Contains(warnings, w => w.StartsWith("Access denied to channel 'Security'") && isPermission(w) && isWarning(w));
+                Assert.Contains(warnings, w => w.Contains("OpenSSH/Operational") && !isPermission(w) && isWarning(w));
+                Assert.True(isWarning("[Splashtop] Erro ao ler Registry: boom"));
+                Assert.False(isPermission("[AnyDesk] Error reading log files: C:\\Users\\Administrator\\ad.trace is locked"));
+
+                // Log lines the sources send through the same callback are not warnings.
+                var logLines = new List<string>();
+                File.Delete(channel);
+                folder.WriteChannel("Security", Evt.Logon(HourAgo, 10, "alice", "10.0.0.5", "0x1a2b"));
+                folder.WriteChannel("Microsoft-Windows-TerminalServices-LocalSessionManager/Operational");
+                folder.WriteChannel("Microsoft-Windows-TerminalServices-RemoteConnectionManager/Operational");
+                EventLogReaderHelper.ClearSnapshots();
+                GetRDPSessions.GetSessions(From, Now, logLines.Add);
+                Assert.Contains(logLines, w => w.StartsWith("[RDP] No type-3 network logons found"));
+                Assert.DoesNotContain(logLines, w => isWarning(w));
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using WinLogAudit.Models;
 using WinLogAudit.Parsers;
@@ -80,7 +81,30 @@ namespace WinLogAudit.Helpers
             }
 
             var paired = SessionCorrelator.PairDisconnects(sessions);
-            return SessionCorrelator.TrimToRange(paired, start, end);
+            // sshd ends a session with two lines ("Received disconnect from …", then
+            // "Disconnected from user …"). The first closes the session; the second, left
+            // without a start, is dropped.
+            var withoutSecondDisconnects = paired.Where(s => !IsSecondDisconnect(s, paired)).ToList();
+            return SessionCorrelator.TrimToRange(withoutSecondDisconnects, start, end);
+        }
+
+        /// <summary>
+        /// True for a disconnect without a start whose connection already has its end: the latest
+        /// entry of the same ip:port that started at or before it is a session that ended at or
+        /// before it.
+        /// </summary>
+        private static bool IsSecondDisconnect(RemoteAccessSession disconnect, List<RemoteAccessSession> sessions)
+        {
+            if (disconnect.StartTime.HasValue || !disconnect.EndTime.HasValue) return false;
+
+            RemoteAccessSession latest = null;
+            foreach (var s in sessions)
+            {
+                if (s.StartTime.HasValue && s.StartTime <= disconnect.EndTime && s.SessionKey == disconnect.SessionKey
+                    && (latest == null || s.StartTime >= latest.StartTime))
+                    latest = s;
+            }
+            return latest != null && latest.EndTime.HasValue && latest.EndTime <= disconnect.EndTime;
         }
 
         /// <summary>

@@ -75,7 +75,8 @@ namespace WinLogAudit.Helpers
 
             // The subject is the account that started the process. When that is a technical
             // account (PSEXESVC.exe is started by the service control manager as SYSTEM), the
-            // target account the process runs as is used instead, if the event has one.
+            // target account the process runs as is used instead, if the event has one; else the
+            // subject stays, since the start of the service is itself the evidence.
             string user = EventLogReaderHelper.GetEventDataValueFallback(record, "SubjectUserName");
             string domain = EventLogReaderHelper.GetEventDataValueFallback(record, "SubjectDomainName");
             string sid = EventLogReaderHelper.GetEventDataValueFallback(record, "SubjectUserSid");
@@ -85,10 +86,8 @@ namespace WinLogAudit.Helpers
             {
                 user = targetUser;
                 domain = EventLogReaderHelper.GetEventDataValueFallback(record, "TargetDomainName");
-                sid = EventLogReaderHelper.GetEventDataValueFallback(record, "TargetUserSid");
                 logonId = EventLogReaderHelper.GetEventDataValueFallback(record, "TargetLogonId");
             }
-            if (TechnicalAccountFilter.IsTechnicalAccount(user, domain, sid)) return;
 
             var group = GetGroup(groups, record, string.Empty, logonId, user, domain);
             AddSeen(group, "4688 " + processName, record.TimeCreated.Value);

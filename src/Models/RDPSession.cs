@@ -88,7 +88,7 @@ namespace WinLogAudit.Models
             get
             {
                 if (IsClosedProperly || LogoffTime.HasValue)
-                    return "Logged off";
+                    return "Closed";
 
                 if (!IsActive)
                     return "Disconnected";

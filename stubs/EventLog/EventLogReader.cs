@@ -107,7 +107,10 @@ namespace System.Diagnostics.Eventing.Reader
 
             try
             {
-                using (XmlReader reader = XmlReader.Create(file, settings))
+                // Opened as a file, not handed over as a URI, which would unescape "%4A" in
+                // "OpenSSH%4Admin.xml".
+                using (FileStream stream = File.OpenRead(file))
+                using (XmlReader reader = XmlReader.Create(stream, settings))
                 {
                     reader.Read();
                     while (!reader.EOF)
