@@ -71,7 +71,9 @@ namespace WinLogAudit {
             // Ordena as restantes por LogCount decrescente
             others.Sort((a, b) => b.LogCount.CompareTo(a.LogCount));
 
-            int y = 5;
+            // Locations are relative to the visible area, so a scrolled sidebar's offset is added
+            // to keep Timeline at the top of the scrolled content.
+            int y = 5 + pnlSidebar.AutoScrollPosition.Y;
             int rowHeight = MaxCacheEntries;
 
             // Indexes are reassigned 0..n-1 in display order. For example, with Timeline plus
@@ -118,6 +120,13 @@ namespace WinLogAudit {
         }
 
         private void ApplyFilterToAllTabs(string rawText) {
+            // An export reads the grids off the UI thread, so a filter set meanwhile waits on the
+            // debounce timer, which applies the box's text once the export has finished.
+            if (_isExporting) {
+                _filterDebounceTimer?.Start();
+                return;
+            }
+
             GridFilter parsedFilter = GridFilter.Parse(rawText);
             // Filtering still runs after an invalid pattern. Whatever mode Parse fell back to
             // decides what the tabs show, and the status line keeps the error visible.
@@ -359,6 +368,7 @@ namespace WinLogAudit {
             bool prevExportEnabled = btnExport.Enabled;
             btnQuery.Enabled = false;
             btnExport.Enabled = false;
+            _isExporting = true;
             lblStatus.Text = "⏳ Exporting...";
             lblStatus.ForeColor = AccentBlue;
             toolStripStatusMessage.Text = "Exporting...";
@@ -403,6 +413,7 @@ namespace WinLogAudit {
                 toolStripStatusMessage.Text = string.Empty;
             }
             finally {
+                _isExporting = false;
                 btnQuery.Enabled = prevQueryEnabled;
                 btnExport.Enabled = prevExportEnabled;
             }

@@ -389,9 +389,8 @@ namespace WinLogAudit
                     {
                         case "Active":
                             e.CellStyle.ForeColor = AccentGreen;
-                            // The bold font is derived from the current cell font so size and
-                            // family are kept.
-                            e.CellStyle.Font = new Font(e.CellStyle.Font, FontStyle.Bold);
+                            // The shared bold cell font, so no font is made per formatted cell.
+                            e.CellStyle.Font = GridCellFontBold;
                             break;
                         case "Disconnected":
                             e.CellStyle.ForeColor = AccentOrange;
@@ -461,7 +460,7 @@ namespace WinLogAudit
                 if (val != null && string.Equals(val, "Elevated (Admin)", StringComparison.OrdinalIgnoreCase))
                 {
                     e.CellStyle.ForeColor = AccentRed;
-                    e.CellStyle.Font = new Font(e.CellStyle.Font, FontStyle.Bold);
+                    e.CellStyle.Font = GridCellFontBold;
                 }
             }
 
@@ -472,7 +471,7 @@ namespace WinLogAudit
                 if (e.Value is int fc && fc > 0)
                 {
                     e.CellStyle.ForeColor = AccentRed;
-                    e.CellStyle.Font = new Font(e.CellStyle.Font, FontStyle.Bold);
+                    e.CellStyle.Font = GridCellFontBold;
                 }
             }
         }
@@ -491,15 +490,16 @@ namespace WinLogAudit
             dgv.CellDoubleClick += RemoteAccessGrid_CellDoubleClick;
             ApplyAutoSizedGridPresentation(dgv);
             AttachEvidenceFileContextMenu(dgv);
-            EnsureColumnVisibilityMenu(dgv);
 
             // Parser source/debug fields remain available via the Columns menu only.
             SetColumnWidth(dgv, "Evidence File", 420);
             // SetColumnWidth does nothing when the column is absent, so this only affects the
             // timeline grid.
             SetColumnWidth(dgv, "Software", 140);
-            // These columns stay toggleable from the Columns submenu built above.
+            // These columns stay toggleable from the Columns submenu built below, which shows
+            // them unticked because it is built after they are hidden.
             HideColumnsIfPresent(dgv, "Log Source", "Event ID", "Machine", "Details");
+            EnsureColumnVisibilityMenu(dgv);
         }
 
         private void AttachEvidenceFileContextMenu(DataGridView dgv)

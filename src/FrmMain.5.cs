@@ -448,9 +448,7 @@ namespace WinLogAudit
                 if (val != null && string.Equals(val, "Yes", StringComparison.OrdinalIgnoreCase))
                 {
                     e.CellStyle.ForeColor = AccentRed;
-                    // A new Font object is built each time this cell is formatted, unlike the
-                    // shared bold font used for the Status column.
-                    e.CellStyle.Font = new Font(e.CellStyle.Font, FontStyle.Bold);
+                    e.CellStyle.Font = GridCellFontBold;
                 }
             }
         }

@@ -72,6 +72,7 @@ namespace WinLogAudit
         private readonly Dictionary<string, object> _queryCache = new(StringComparer.OrdinalIgnoreCase);
         private readonly object _queryCacheLock = new();
         private bool _isQueryRunning;
+        private bool _isExporting;
         private bool _isShuttingDown;
         private readonly Dictionary<DataGridView, DataTable> _originalTables = new();
         private Timer _filterDebounceTimer;

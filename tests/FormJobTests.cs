@@ -58,6 +58,8 @@ namespace WinLogAudit.Tests
                     folder.WriteChannel(channel);
                 FormHarness.Run(form =>
                 {
+                    var sidebar = FormHarness.Get<Panel>(form, "pnlSidebar");
+                    sidebar.AutoScrollPosition = new System.Drawing.Point(0, 300);
                     FormHarness.RunQuery(form);
 
                     DataTable rdp = FormHarness.Table(form, "RDP Sessions");
@@ -75,6 +77,9 @@ namespace WinLogAudit.Tests
                     Assert.DoesNotContain("warning", status);
                     var tabs = FormHarness.Get<List<TabButton>>(form, "tabButtons");
                     Assert.Equal(1, tabs.Single(t => t.Text == "RDP Sessions").LogCount);
+                    // Reordered in a scrolled sidebar, Timeline still heads the sidebar's content.
+                    Assert.True(sidebar.AutoScrollPosition.Y < 0);
+                    Assert.Equal(5, tabs.Single(t => t.Text == "Timeline").Top - sidebar.AutoScrollPosition.Y);
                     Assert.Equal("Query", FormHarness.Get<Button>(form, "btnQuery").Text);
                 });
             }

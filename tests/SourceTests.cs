@@ -41,6 +41,30 @@ namespace WinLogAudit.Tests
         }
 
         [Fact]
+        public void Rdp_ARecycledSessionIdGoesToTheSessionThatHeldItThen()
+        {
+            using (var folder = new TestFolder())
+            {
+                DateTime earlier = Now.AddHours(-20);
+                folder.WriteChannel("Security",
+                    Evt.Logon(earlier, 10, "alice", "10.0.0.5", "0x1a2b"),
+                    Evt.Security(4634, earlier.AddHours(2), "TargetUserName", "alice", "TargetLogonId", "0x1a2b", "LogonType", "10"),
+                    Evt.Logon(HourAgo, 10, "bob", "10.0.0.6", "0x3c4d"));
+                // Windows gives bob's later logon the session id alice's had.
+                string lsm = "Microsoft-Windows-TerminalServices-LocalSessionManager/Operational";
+                Func<int, DateTime, string, string> sessionEvent = (id, time, user) =>
+                    Evt.Make(lsm, "Microsoft-Windows-TerminalServices-LocalSessionManager", id, time, null, "User", "CORP\\" + user, "SessionID", "2");
+                folder.WriteChannel(lsm,
+                    sessionEvent(21, earlier.AddMinutes(1), "alice"), sessionEvent(24, earlier.AddHours(1), "alice"),
+                    sessionEvent(21, HourAgo.AddMinutes(1), "bob"), sessionEvent(24, HourAgo.AddMinutes(30), "bob"));
+
+                List<RDPSession> sessions = GetRDPSessions.GetSessions(From, Now);
+                Assert.Equal(earlier.AddHours(1), sessions.Single(s => s.UserName == "alice").DisconnectTime.Value, TimeSpan.FromSeconds(1));
+                Assert.Equal(HourAgo.AddMinutes(30), sessions.Single(s => s.UserName == "bob").DisconnectTime.Value, TimeSpan.FromSeconds(1));
+            }
+        }
+
+        [Fact]
         public void Network_KeepsRealUsersAndSkipsTechnicalAccountsAndLoopback()
         {
             using (var folder = new TestFolder())
@@ -140,6 +164,53 @@ namespace WinLogAudit.Tests
                 Assert.Equal(TimeSpan.FromMinutes(15), carol.Duration);
                 Assert.Equal(log, carol.EvidenceFilePath);
                 Assert.Null(sessions.Single(s => s.UserName == "dan").EndTime);
+
+                // A range ending before the disconnect still pairs it: trimming comes after pairing.
+                Assert.Equal(TimeSpan.FromMinutes(15), GetRustDeskSessions.GetSessions(From, HourAgo.AddMinutes(12), null).Single(s => s.UserName == "carol").Duration);
+            }
+        }
+
+        [Fact]
+        public void Splashtop_ConnectInsideTheRangeKeepsADisconnectLoggedAfterIt()
+        {
+            using (var folder = new TestFolder())
+            {
+                folder.WriteAppDataFile(Path.Combine("Splashtop", "session.log"),
+                    HourAgo.ToString("yyyy-MM-dd HH:mm:ss") + " Client connected from 10.3.3.3 user: bob\n" +
+                    HourAgo.AddMinutes(30).ToString("yyyy-MM-dd HH:mm:ss") + " Client disconnected 10.3.3.3\n");
+
+                RemoteAccessSession session = Assert.Single(GetSplashtopSessions.GetSessions(From, HourAgo.AddMinutes(10), null));
+                Assert.Equal("bob", session.UserName);
+                Assert.Equal(TimeSpan.FromMinutes(30), session.Duration);
+            }
+        }
+
+        [Fact]
+        public void MeshAgentLog_AColonInTheMessageAndAnEndAfterTheRangeKeepTheSession()
+        {
+            using (var folder = new TestFolder())
+            {
+                folder.WriteAppDataFile(Path.Combine("MeshCentral", "agent.log"),
+                    HourAgo.ToString("yyyy-MM-dd HH:mm:ss") + " Desktop session started for user: alice 10.2.2.2\n" +
+                    HourAgo.AddMinutes(30).ToString("yyyy-MM-dd HH:mm:ss") + " INFO: user alice disconnected 10.2.2.2\n");
+
+                RemoteAccessSession session = Assert.Single(GetMeshCentralSessions.GetSessions(From, HourAgo.AddMinutes(10), null));
+                Assert.Equal("alice", session.UserName);
+                Assert.Equal(TimeSpan.FromMinutes(30), session.Duration);
+            }
+        }
+
+        [Fact]
+        public void ChromeRdp_ALogTimeMarkedZIsReadAsUtc()
+        {
+            // test.runsettings gives the test host a zone other than UTC.
+            using (var folder = new TestFolder())
+            {
+                folder.WriteAppDataFile(Path.Combine("Google", "Chrome Remote Desktop", "host.log"),
+                    HourAgo.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") + " client connected 10.4.4.4\n");
+
+                RemoteAccessSession session = Assert.Single(GetChromeRemoteDesktopSessions.GetSessions(From, Now, null));
+                Assert.Equal(HourAgo, session.StartTime.Value, TimeSpan.FromSeconds(1));
             }
         }
 

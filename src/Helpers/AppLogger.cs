@@ -55,8 +55,7 @@ namespace WinLogAudit.Helpers
             }
             else
             {
-                // The error log receives the message here, and Log writes it again with the error
-                // prefix.
+                // The error log receives the message here; Log leaves errors to this method.
                 ErrorLog.Write(message);
                 Log(message, LogLevel.Error);
             }
@@ -73,9 +72,9 @@ namespace WinLogAudit.Helpers
             string line = string.Format("[{0:HH:mm:ss.fff}] {1}{2}",
                 DateTime.Now, Prefix(level), message);
 
-            // Only warnings and errors reach the error log; a failure writing it is swallowed so
-            // logging never throws into the caller.
-            if (level == LogLevel.Warning || level == LogLevel.Error)
+            // Only warnings are written to the error log here, since Error writes its own entry; a
+            // failure writing it is swallowed so logging never throws into the caller.
+            if (level == LogLevel.Warning)
             {
                 try
                 {

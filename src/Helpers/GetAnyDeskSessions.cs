@@ -138,10 +138,11 @@ namespace WinLogAudit.Helpers
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 // An error in any file stops the rest of the file scan, but sessions already
-                // collected are still correlated and returned.
+                // collected are still correlated and returned. A cancellation is not an error and
+                // reaches the caller.
                 onWarning?.Invoke($"[AnyDesk] Error reading log files: {ex.Message}");
             }
 

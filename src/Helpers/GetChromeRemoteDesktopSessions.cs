@@ -377,7 +377,7 @@ namespace WinLogAudit.Helpers
 
         private static readonly System.Text.RegularExpressions.Regex[] IsoTimestampRegexes =
         {
-            new System.Text.RegularExpressions.Regex(@"(\d{4}-\d{2}-\d{2})[T ](\d{2}:\d{2}:\d{2})(?:\.\d+)?Z?", System.Text.RegularExpressions.RegexOptions.Compiled),
+            new System.Text.RegularExpressions.Regex(@"(\d{4}-\d{2}-\d{2})[T ](\d{2}:\d{2}:\d{2})(?:\.\d+)?(Z\b)?", System.Text.RegularExpressions.RegexOptions.Compiled),
             new System.Text.RegularExpressions.Regex(@"(\d{4}-\d{2}-\d{2})\.(\d{2}:\d{2}:\d{2})", System.Text.RegularExpressions.RegexOptions.Compiled)
         };
 
@@ -408,6 +408,11 @@ namespace WinLogAudit.Helpers
                     string combined = isoMatch.Groups[1].Value + " " + isoMatch.Groups[2].Value;
                     if (System.DateTime.TryParseExact(combined, IsoTimestampFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out resultTime))
                     {
+                        // A trailing "Z" marks UTC; the range and the other formats are local.
+                        if (isoMatch.Groups[3].Value == "Z")
+                        {
+                            resultTime = System.DateTime.SpecifyKind(resultTime, System.DateTimeKind.Utc).ToLocalTime();
+                        }
                         return true;
                     }
                 }
@@ -427,8 +432,14 @@ namespace WinLogAudit.Helpers
                         int minute = int.Parse(chromiumMatch.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture);
                         int second = int.Parse(chromiumMatch.Groups[5].Value, System.Globalization.CultureInfo.InvariantCulture);
 
+                        // The format has no year: the current one is taken, or the previous one
+                        // when that would put the entry in the future (December read in January).
                         int year = System.DateTime.Now.Year;
                         resultTime = new System.DateTime(year, month, day, hour, minute, second);
+                        if (resultTime > System.DateTime.Now)
+                        {
+                            resultTime = new System.DateTime(year - 1, month, day, hour, minute, second);
+                        }
                         return true;
                     }
                     catch

@@ -192,8 +192,9 @@ namespace WinLogAudit.Helpers
         private static readonly Regex RegexMeshUserDisconnect = new Regex(@"user[/:\s]+([^\s\(]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
-        /// Adds one session per start or end line in the window. An unreadable file is skipped
-        /// without a warning, and a line that throws is skipped on its own.
+        /// Adds one session per start or end line, in the window or not: GetSessions trims after
+        /// pairing, so a start inside the window keeps an end logged after it. An unreadable file
+        /// is skipped without a warning, and a line that throws is skipped on its own.
         /// </summary>
         private static void ParseMeshAgentLogFile(string filePath, DateTime start, DateTime end, List<RemoteAccessSession> sessions)
         {
@@ -260,17 +261,17 @@ namespace WinLogAudit.Helpers
                         }
                     }
 
-                    // Both bounds are inclusive.
-                    if (timestamp < start || timestamp > end) continue;
-
                     // For the ISO and bracket formats the message starts after the first colon
-                    // following the timestamp, or after a closing bracket. For the US and Unix
-                    // formats the whole line, timestamp included, is the message.
+                    // following the timestamp when that colon ends a single word, such as a level
+                    // ("INFO:"), or else after a closing bracket; a colon further into the text
+                    // ("for user: alice") belongs to the message. For the US and Unix formats the
+                    // whole line, timestamp included, is the message.
                     int messageIndex = -1;
                     if (matchIso.Success)
                     {
-                        int firstColon = cleanLine.IndexOf(':', matchIso.Index + matchIso.Length);
-                        if (firstColon >= 0)
+                        int afterTimestamp = matchIso.Index + matchIso.Length;
+                        int firstColon = cleanLine.IndexOf(':', afterTimestamp);
+                        if (firstColon >= 0 && cleanLine.Substring(afterTimestamp, firstColon - afterTimestamp).Trim().IndexOf(' ') < 0)
                         {
                             messageIndex = firstColon;
                         }

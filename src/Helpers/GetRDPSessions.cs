@@ -685,10 +685,13 @@ namespace WinLogAudit.Helpers
                 int? sessionId = EventLogReaderHelper.ParseInt(EventLogReaderHelper.GetEventDataValue(record, "SessionID"));
                 if (sessionId == null) sessionId = EventLogReaderHelper.ParseInt(EventLogReaderHelper.GetEventDataValue(record, "Param2"));
 
-                // Matches on session id first, or on username within 12 hours of the session
-                // start; the first session in list order that satisfies either is used.
+                // Matches on session id while the event falls between the session's start and
+                // its logoff (Windows reuses ids for later logons), or on username within 12 hours
+                // of the session start; the first session in list order that satisfies either is
+                // used.
                 RDPSession session = sessions.FirstOrDefault(s =>
-                    (sessionId != null && s.SessionId == sessionId) ||
+                    (sessionId != null && s.SessionId == sessionId &&
+                     record.TimeCreated >= s.SessionStartTime && (s.LogoffTime == null || record.TimeCreated <= s.LogoffTime)) ||
                     (!IsEmpty(user) &&
                      string.Equals(GetUsernameWithoutDomain(s.UserName), GetUsernameWithoutDomain(user), StringComparison.OrdinalIgnoreCase) &&
                      record.TimeCreated != null && s.SessionStartTime != null &&

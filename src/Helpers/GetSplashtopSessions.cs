@@ -212,10 +212,8 @@ namespace WinLogAudit.Helpers
                             // machines.
                             if (!DateTime.TryParse(dtStr, out timestamp)) continue;
                         }
-                        // Lines are dropped here before pairing, so a connect inside the range
-                        // whose disconnect lies after "end" reaches the correlator without its
-                        // matching disconnect.
-                        if (timestamp < start || timestamp > end) continue;
+                        // Lines outside the range are kept: GetSessions trims after pairing, so
+                        // a connect inside the range still takes a disconnect logged after "end".
                     }
                     else
                     {

@@ -136,9 +136,10 @@ namespace WinLogAudit.Helpers
                 {
                     result.SourcesWithData++;
                     result.TotalEvents += count;
-                    // A repeated source name overwrites the earlier count in BySource, while
-                    // TotalEvents still adds both.
-                    bySource[source.Name ?? "unknown"] = count;
+                    // A repeated source name adds to its earlier count, as TotalEvents does.
+                    string sourceName = source.Name ?? "unknown";
+                    bySource.TryGetValue(sourceName, out int sourceCount);
+                    bySource[sourceName] = sourceCount + count;
                 }
             }
 

@@ -11,8 +11,9 @@ namespace WinLogAudit.Parsers
 {
     /// <summary>
     /// Reads one remote-access tool's text logs from its folders and turns every timestamped
-    /// connect or disconnect line inside the requested period into a raw session entry. Pairing
-    /// connects with disconnects is left to the calling helper.
+    /// connect or disconnect line into a raw session entry. Pairing connects with disconnects,
+    /// and then trimming to the requested period, is left to the calling helper, so a connect
+    /// inside the period keeps a disconnect logged after it.
     /// </summary>
     internal sealed class TextLogSessionReader : IFileEvidenceProvider
     {
@@ -144,10 +145,9 @@ namespace WinLogAudit.Parsers
                     if (line.Length == 0) continue;
 
                     // Lines without a usable time cannot be placed in the period or paired, so
-                    // they are skipped, as are lines outside the period (both bounds inclusive).
+                    // they are skipped.
                     var tm = RegexTimestamp.Match(line);
                     if (!tm.Success || !TryParseTimestamp(tm, out DateTime timestamp)) continue;
-                    if (timestamp < start || timestamp > end) continue;
 
                     var entry = _lineInterpreter != null
                         ? _lineInterpreter(line)
