@@ -83,7 +83,7 @@ namespace WinLogAudit.Parsers
                     {
                         if (readFiles.Add(Path.GetFullPath(file)))
                         {
-                            ParseFile(file, start, end, entries, onWarning);
+                            ParseFile(file, entries, onWarning);
                         }
                     }
                 }
@@ -122,7 +122,7 @@ namespace WinLogAudit.Parsers
             return result;
         }
 
-        private void ParseFile(string filePath, DateTime start, DateTime end, List<RemoteAccessSession> entries, Action<string> onWarning)
+        private void ParseFile(string filePath, List<RemoteAccessSession> entries, Action<string> onWarning)
         {
             string[] lines;
             try
