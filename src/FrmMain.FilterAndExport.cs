@@ -131,7 +131,7 @@ namespace WinLogAudit {
             // Filtering still runs after an invalid pattern. Whatever mode Parse fell back to
             // decides what the tabs show, and the status line keeps the error visible.
             if (parsedFilter.Error != null) {
-                // F6: the regex would otherwise suppress all results silently.
+                // The regex would otherwise suppress all results silently.
                 lblStatus.Text = "❌ Invalid regex filter: " + parsedFilter.Error;
                 lblStatus.ForeColor = AccentRed;
                 DebugLog($"⚠ Invalid regex filter '{rawText}': {parsedFilter.Error}");
@@ -223,7 +223,7 @@ namespace WinLogAudit {
 
         /// <summary>
         /// Apply a parsed GridFilter to a BindingSource-backed DataGridView.
-        /// F11/F12: 'Contains' terms use a quote/bracket-safe LIKE row filter.
+        /// 'Contains' terms use a quote/bracket-safe LIKE row filter.
         /// Regex terms are evaluated row by row via System.Text.RegularExpressions
         /// so .NET syntax is the real syntax.
         /// </summary>
@@ -327,7 +327,7 @@ namespace WinLogAudit {
             }
         }
 
-        /// <summary>F15: export writes the CURRENT filtered view with a SHA256 sidecar
+        /// <summary>Export writes the CURRENT filtered view with a SHA256 sidecar
         /// and a metadata header, running off the UI thread behind a busy state.</summary>
         private async void btnExport_Click(object sender, EventArgs e) {
             // The empty check uses grid rows, so a tab whose filter hides every row is treated as
@@ -356,7 +356,7 @@ namespace WinLogAudit {
                 dlgFileName = dlg.FileName;
             }
 
-            // F15: snapshot the inputs the background export needs, on the UI thread.
+            // Snapshot the inputs the background export needs, on the UI thread.
             TableExportMetadata metadata = BuildExportMetadata(tab.Text);
             string footerName = linkStatusWebsite != null && !string.IsNullOrWhiteSpace(linkStatusWebsite.Text)
                 ? linkStatusWebsite.Text
@@ -382,7 +382,7 @@ namespace WinLogAudit {
                 DataGridView capturedGrid = grid;
                 TableExportMetadata capturedMetadata = metadata;
 
-                // F15: async export — heavy formatting/IO stays off the UI thread.
+                // Async export — heavy formatting/IO stays off the UI thread.
                 await Task.Run(() => {
                     if (ext == ".html" || ext == ".htm") {
                         // HTML export walks every tab, not just the active grid, and it reads
@@ -419,7 +419,7 @@ namespace WinLogAudit {
             }
         }
 
-        /// <summary>K3: returns the DataGridView of the currently active tab button.</summary>
+        /// <summary>Returns the DataGridView of the currently active tab button.</summary>
         private DataGridView GetActiveGrid() {
             return GetCurrentTabButton()?.GridView;
         }
@@ -477,13 +477,13 @@ namespace WinLogAudit {
                 WriteGridColumnsToCsv(grid, sb);
             }
 
-            // F15: write UTF-8 with BOM (preamble) so Excel recognises Unicode
+            // Write UTF-8 with BOM (preamble) so Excel recognises Unicode
             // event text correctly.
             System.IO.File.WriteAllText(filePath, sb.ToString(), new System.Text.UTF8Encoding(true));
             WriteSha256Sidecar(filePath);
         }
 
-        /// <summary>F15: JSON export — rows + typed values + metadata, in the
+        /// <summary>JSON export — rows + typed values + metadata, in the
         /// exact view the user filtered.</summary>
         private void ExportActiveTabToJson(DataGridView grid, string filePath, TableExportMetadata metadata) {
             StringBuilder sb = new StringBuilder();
@@ -500,7 +500,7 @@ namespace WinLogAudit {
             WriteSha256Sidecar(filePath);
         }
 
-        /// <summary>F15: build the provenance metadata once, on the UI thread.</summary>
+        /// <summary>Build the provenance metadata once, on the UI thread.</summary>
         private TableExportMetadata BuildExportMetadata(string tabName) {
             return new TableExportMetadata {
                 Tool = "WinLogAudit",
@@ -548,7 +548,7 @@ namespace WinLogAudit {
         }
 
         private static void WriteTableToCsv(DataTable dt, IEnumerable<DataRow> rows, StringBuilder sb) {
-            // F13: shared schema — columns and UTC twins come from TableExportHelper
+            // Shared schema — columns and UTC twins come from TableExportHelper
             // (same source of truth as the JSON/Excel XML deliverables).
             var columns = TableExportHelper.BuildExportColumns(dt);
             sb.AppendLine(string.Join(",", columns.ConvertAll(c => EscapeCsv(c.Header))));
@@ -605,9 +605,9 @@ namespace WinLogAudit {
             return string.Format(CultureInfo.InvariantCulture, "{0}{1:00}:{2:00}", offset < TimeSpan.Zero ? "-" : "+", Math.Abs((int)offset.TotalHours), Math.Abs(offset.Minutes));
         }
 
-        /// <summary>F15: HTML export states which tool/version produced the
+        /// <summary>HTML export states which tool/version produced the
         /// report and from which machine, with an attribution link in the footer.
-        /// Evidence paths are rendered as inert text (F16).</summary>
+        /// Evidence paths are rendered as inert text.</summary>
         private void ExportTabsToHtml(string filePath, TableExportMetadata metadata, string footerName) {
             StringBuilder sb = new StringBuilder();
             const string authorWebsiteDomain = "https://reports.example/authentication-audit/";
@@ -724,7 +724,7 @@ namespace WinLogAudit {
                         sb.AppendLine($"<h4>Evidence Files ({evidenceCounts.Count})</h4>");
                         sb.AppendLine("<ul>");
 
-                        // F16: paths are rendered as encoded, inert text — no file:// links.
+                        // Paths are rendered as encoded, inert text — no file:// links.
                         foreach (var evidence in evidenceCounts.OrderByDescending(k => k.Value).ThenBy(k => k.Key, StringComparer.OrdinalIgnoreCase)) {
                             var safePath = WebUtility.HtmlEncode(evidence.Key);
                             sb.AppendLine($"<li><strong>{evidence.Value}x</strong> {safePath}</li>");
@@ -756,7 +756,7 @@ namespace WinLogAudit {
         private static string EscapeCsv(string value) {
             if (string.IsNullOrEmpty(value)) return string.Empty;
 
-            // F15: neutralise spreadsheet formula leaders.
+            // Neutralise spreadsheet formula leaders.
             if (value.Length > 0 && "=+-@|%".IndexOf(value[0]) >= 0) {
                 value = "'" + value;
             }

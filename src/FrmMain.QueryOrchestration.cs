@@ -505,7 +505,7 @@ namespace WinLogAudit
                             effectiveBegin,
                             effectiveEnd);
 
-                    // Build a dedicated DataTable for the Timeline tab; never write to remoteSessionsDataTable.
+                    // Build a dedicated DataTable for the Timeline tab.
                     timelineDataTable = BuildRemoteAccessTable(timelineSessions, includeSoftware: true);
                     timelineBindingSource.DataSource = timelineDataTable;
                     BindRemoteTab("Timeline", timelineBindingSource);
@@ -776,8 +776,8 @@ namespace WinLogAudit
                         DebugLogEvidenceSummary("Quick Assist", quickAssistFiltered);
                         quickAssistDataTable = BuildRemoteAccessTable(quickAssistFiltered, includeSoftware: false);
                         quickAssistBindingSource.DataSource = quickAssistDataTable;
-                        // The helpdesk sources share one tab, so BindRemoteTab picks the view by source
-                        // name instead of assigning a dedicated grid.
+                        // Quick Assist's grid has no field of its own, so BindRemoteTab finds it by
+                        // the tab's title.
                         BindRemoteTab("Quick Assist", quickAssistBindingSource);
                         return quickAssistFiltered.Count;
                     });

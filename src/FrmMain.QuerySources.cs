@@ -182,7 +182,7 @@ namespace WinLogAudit
 
         private void EventLogTraceHandler(string message)
         {
-        // WAU-128: same late-callback guard as DebugLog — queued Trace delegates
+        // Same late-callback guard as DebugLog — queued Trace delegates
             // can fire on the UI thread after this form has closed.
             if (_isShuttingDown || IsDisposed || Disposing || string.IsNullOrWhiteSpace(message))
                 return;
@@ -360,7 +360,7 @@ namespace WinLogAudit
             return truncated;
         }
 
-        // WAU-158: The result cache is keyed per data source + exact UTC range.
+        // The result cache is keyed per data source + exact UTC range.
         private string BuildQueryCacheKey(string sourceName, DateTime begin, DateTime end)
         {
            // The key is built from the source name and both bounds converted to UTC in round-trip
@@ -412,7 +412,7 @@ namespace WinLogAudit
                 if (_queryCache.Count > MaxCacheEntries)
                 {
                     // Removes the overflow plus 10 more, so a full cache is not trimmed again on
-                    // every store. With MaxCacheEntries = 50 and 51 entries, 11 keys go and 40
+                    // every store. With MaxCacheEntries = 60 and 61 entries, 11 keys go and 50
                     // remain.
                     int removeCount = _queryCache.Count - MaxCacheEntries + 10;
                     // The oldest entries are taken to be the first keys the dictionary enumerates.
@@ -457,7 +457,7 @@ namespace WinLogAudit
                 // has not started yet.
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // WAU-158: explicit cache-hit trace (verbose) makes the
+                // Explicit cache-hit trace (verbose) makes the
                 // Query-time reuse visible
                 if (TryGetCachedResult(sourceName, begin, end, out List<T> cachedResult))
                 {
@@ -647,7 +647,7 @@ namespace WinLogAudit
                 onError);
         }
 
-        // ── OpenSSH (WAU-1) ─────────────────────────────────────────
+        // ── OpenSSH ─────────────────────────────────────────
         private List<RemoteAccessSession> OpenSSHWrapper(DateTime begin, DateTime end, Action<string> onError)
         {
             DebugLogSearchLocations("OpenSSH",
@@ -671,7 +671,7 @@ namespace WinLogAudit
                 "PsExec", onError);
         }
 
-        // ── N-able Take Control (WAU-3) ─────────────────────────────
+        // ── N-able Take Control ─────────────────────────────
         private List<RemoteAccessSession> NableTakeControlWrapper(DateTime begin, DateTime end, Action<string> onError)
         {
             DebugLogSearchLocations("N-able Take Control",
@@ -685,7 +685,7 @@ namespace WinLogAudit
                 "N-able Take Control", onError);
         }
 
-        // ── SolarWinds Dameware (WAU-4) ─────────────────────────────
+        // ── SolarWinds Dameware ─────────────────────────────
         private List<RemoteAccessSession> SolarWindsDamewareWrapper(DateTime begin, DateTime end, Action<string> onError)
         {
             DebugLogSearchLocations("SolarWinds Dameware",

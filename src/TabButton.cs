@@ -6,7 +6,7 @@ namespace WinLogAudit
 {
     /// <summary>
     /// This button carries per-tab state: the grid it shows, its content panels and the count shown
-    /// by UpdateTabCounts.
+    /// by UpdateTabLogCounts.
     /// </summary>
     class TabButton : Button
     {
