@@ -74,7 +74,7 @@ namespace WinLogAudit {
             // Locations are relative to the visible area, so a scrolled sidebar's offset is added
             // to keep Timeline at the top of the scrolled content.
             int y = 5 + pnlSidebar.AutoScrollPosition.Y;
-            int rowHeight = MaxCacheEntries;
+            int rowHeight = TabButtonSpacing;
 
             // Indexes are reassigned 0..n-1 in display order. For example, with Timeline plus
             // three tabs holding 5, 20 and 0 logs, Timeline gets 0, then the 20-log tab gets 1,

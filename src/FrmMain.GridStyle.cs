@@ -215,8 +215,8 @@ namespace WinLogAudit
             try
             {
                 Clipboard.SetText(value);
-                // The logged copy is cut to MaxCacheEntries characters.
-                DebugLog("Copied cell value to clipboard: '" + TruncateDisplay(value, MaxCacheEntries) + "'", false);
+                // The logged copy is cut to 60 characters.
+                DebugLog("Copied cell value to clipboard: '" + TruncateDisplay(value, 60) + "'", false);
             }
             catch (Exception ex)
             {

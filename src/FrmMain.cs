@@ -62,6 +62,8 @@ namespace WinLogAudit
         private TimeSpan? _maxQueryWindow;
 
         // Main UI
+        // Vertical step between sidebar tab buttons: each is 50 px tall, leaving a 10 px gap.
+        private const int TabButtonSpacing = 60;
         private Panel pnlBody;
         private Panel pnlSidebar;
         private Panel pnlMainContent;
@@ -327,51 +329,48 @@ namespace WinLogAudit
             // The order here sets each tab's Index, and SelectTab(0) below relies on it, so
             // Timeline is the default tab.
             AddVerticalTab("Timeline", "⏱", tabY, CreateDataGridView());
-            // MaxCacheEntries (60) is reused here as the vertical step between tab buttons. Each
-            // button is 50 px tall, so this leaves a 10 px gap. Changing the constant moves every
-            // tab.
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("RDP Sessions", "🖥", tabY, dgvRDP);
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("Network (SAMBA)", "🌐", tabY, dgvNetwork);
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("Share Access (SMB)", "📁", tabY, dgvShares);
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("Local Logons", "🔐", tabY, dgvLocal);
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
 
             AddVerticalTab("AnyDesk", "🅰", tabY, dgvAnyDesk);
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("TeamViewer", "🅣", tabY, dgvTeamViewer);
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("Supremo", "🅢", tabY, dgvSupremo);
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("MeshCentral", "🅜", tabY, dgvMeshCentral);
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
 
             AddVerticalTab("Quick Assist", "❓", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("Chrome RDP", "🌐", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("RustDesk", "🦀", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("Splashtop", "💧", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("ScreenConnect", "📡", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
 
             AddVerticalTab("VNC", "🖥", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("Remote Utils", "🔧", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("OpenSSH", "🔑", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("PsExec", "⚡", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("N-able Take Control", "🛠", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
             AddVerticalTab("SolarWinds Dameware", "☀", tabY, CreateDataGridView());
-            tabY += MaxCacheEntries;
+            tabY += TabButtonSpacing;
 
             // Custom control tab — no GridView; rendered directly as content panel.
             statsPanel = new StatsPanel
