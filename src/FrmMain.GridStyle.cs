@@ -12,8 +12,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
-using WinF = System.Windows.Forms;
-using DrawingColor = System.Drawing.Color;
 
 namespace WinLogAudit
 {
@@ -216,11 +214,11 @@ namespace WinLogAudit
             {
                 Clipboard.SetText(value);
                 // The logged copy is cut to 60 characters.
-                DebugLog("Copied cell value to clipboard: '" + TruncateDisplay(value, 60) + "'", false);
+                DebugLog("Copied cell value to clipboard: '" + TruncateDisplay(value, 60) + "'");
             }
             catch (Exception ex)
             {
-                DebugLog("Failed to copy cell value to clipboard: " + ex.Message, false);
+                DebugLog("Failed to copy cell value to clipboard: " + ex.Message);
             }
         }
 
@@ -600,8 +598,8 @@ namespace WinLogAudit
             }
             catch (Exception ex)
             {
-                WinF.MessageBox.Show("Unable to open website: " + ex.Message, "Error",
-                    WinF.MessageBoxButtons.OK, WinF.MessageBoxIcon.Error);
+                MessageBox.Show("Unable to open website: " + ex.Message, "Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

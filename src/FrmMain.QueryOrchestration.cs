@@ -722,9 +722,7 @@ namespace WinLogAudit
                 case "AnyDesk":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "AnyDesk Sessions", tabText, result =>
                     {
-                        // Cast throws if any element is not a RemoteAccessSession. That exception surfaces
-                        // in BindTaskResult's catch and leaves this tab unbound.
-                        var anyDeskFiltered = DeduplicateRemoteSessions("AnyDesk", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var anyDeskFiltered = DeduplicateRemoteSessions("AnyDesk", result);
                         DebugLogEvidenceSummary("AnyDesk", anyDeskFiltered);
                         anyDeskDataTable = BuildRemoteAccessTable(anyDeskFiltered, includeSoftware: false);
                         anyDeskBindingSource.DataSource = anyDeskDataTable;
@@ -736,7 +734,7 @@ namespace WinLogAudit
                 case "TeamViewer":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "TeamViewer Sessions", tabText, result =>
                     {
-                        var teamViewerFiltered = DeduplicateRemoteSessions("TeamViewer", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var teamViewerFiltered = DeduplicateRemoteSessions("TeamViewer", result);
                         DebugLogEvidenceSummary("TeamViewer", teamViewerFiltered);
                         teamViewerDataTable = BuildRemoteAccessTable(teamViewerFiltered, includeSoftware: false);
                         teamViewerBindingSource.DataSource = teamViewerDataTable;
@@ -748,7 +746,7 @@ namespace WinLogAudit
                 case "Supremo":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "Supremo Sessions", tabText, result =>
                     {
-                        var supremoFiltered = DeduplicateRemoteSessions("Supremo", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var supremoFiltered = DeduplicateRemoteSessions("Supremo", result);
                         DebugLogEvidenceSummary("Supremo", supremoFiltered);
                         supremoDataTable = BuildRemoteAccessTable(supremoFiltered, includeSoftware: false);
                         supremoBindingSource.DataSource = supremoDataTable;
@@ -760,7 +758,7 @@ namespace WinLogAudit
                 case "MeshCentral":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "MeshCentral Sessions", tabText, result =>
                     {
-                        var meshFiltered = DeduplicateRemoteSessions("MeshCentral", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var meshFiltered = DeduplicateRemoteSessions("MeshCentral", result);
                         DebugLogEvidenceSummary("MeshCentral", meshFiltered);
                         meshCentralDataTable = BuildRemoteAccessTable(meshFiltered, includeSoftware: false);
                         meshCentralBindingSource.DataSource = meshCentralDataTable;
@@ -772,7 +770,7 @@ namespace WinLogAudit
                 case "QuickAssist":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "Quick Assist Sessions", tabText, result =>
                     {
-                        var quickAssistFiltered = DeduplicateRemoteSessions("Quick Assist", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var quickAssistFiltered = DeduplicateRemoteSessions("Quick Assist", result);
                         DebugLogEvidenceSummary("Quick Assist", quickAssistFiltered);
                         quickAssistDataTable = BuildRemoteAccessTable(quickAssistFiltered, includeSoftware: false);
                         quickAssistBindingSource.DataSource = quickAssistDataTable;
@@ -785,7 +783,7 @@ namespace WinLogAudit
                 case "ChromeRDP":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "Chrome RDP Sessions", tabText, result =>
                     {
-                        var chromeRDPFiltered = DeduplicateRemoteSessions("Chrome RDP", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var chromeRDPFiltered = DeduplicateRemoteSessions("Chrome RDP", result);
                         DebugLogEvidenceSummary("Chrome RDP", chromeRDPFiltered);
                         chromeRemoteDesktopDataTable = BuildRemoteAccessTable(chromeRDPFiltered, includeSoftware: false);
                         chromeRemoteDesktopBindingSource.DataSource = chromeRemoteDesktopDataTable;
@@ -796,7 +794,7 @@ namespace WinLogAudit
                 case "RustDesk":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "RustDesk Sessions", tabText, result =>
                     {
-                        var rustDeskFiltered = DeduplicateRemoteSessions("RustDesk", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var rustDeskFiltered = DeduplicateRemoteSessions("RustDesk", result);
                         DebugLogEvidenceSummary("RustDesk", rustDeskFiltered);
                         rustDeskDataTable = BuildRemoteAccessTable(rustDeskFiltered, includeSoftware: false);
                         rustDeskBindingSource.DataSource = rustDeskDataTable;
@@ -807,7 +805,7 @@ namespace WinLogAudit
                 case "Splashtop":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "Splashtop Sessions", tabText, result =>
                     {
-                        var splashtopFiltered = DeduplicateRemoteSessions("Splashtop", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var splashtopFiltered = DeduplicateRemoteSessions("Splashtop", result);
                         DebugLogEvidenceSummary("Splashtop", splashtopFiltered);
                         splashtopDataTable = BuildRemoteAccessTable(splashtopFiltered, includeSoftware: false);
                         splashtopBindingSource.DataSource = splashtopDataTable;
@@ -818,7 +816,7 @@ namespace WinLogAudit
                 case "ScreenConnect":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "ScreenConnect Sessions", tabText, result =>
                     {
-                        var connectWiseFiltered = DeduplicateRemoteSessions("ScreenConnect", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var connectWiseFiltered = DeduplicateRemoteSessions("ScreenConnect", result);
                         DebugLogEvidenceSummary("ScreenConnect", connectWiseFiltered);
                         connectWiseControlDataTable = BuildRemoteAccessTable(connectWiseFiltered, includeSoftware: false);
                         connectWiseControlBindingSource.DataSource = connectWiseControlDataTable;
@@ -829,7 +827,7 @@ namespace WinLogAudit
                 case "VNC":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "VNC Sessions", tabText, result =>
                     {
-                        var vncFiltered = DeduplicateRemoteSessions("VNC", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var vncFiltered = DeduplicateRemoteSessions("VNC", result);
                         DebugLogEvidenceSummary("VNC", vncFiltered);
                         vncDataTable = BuildRemoteAccessTable(vncFiltered, includeSoftware: false);
                         vncBindingSource.DataSource = vncDataTable;
@@ -840,7 +838,7 @@ namespace WinLogAudit
                 case "RemoteUtils":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "Remote Utilities Sessions", tabText, result =>
                     {
-                        var remoteUtilitiesFiltered = DeduplicateRemoteSessions("Remote Utils", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var remoteUtilitiesFiltered = DeduplicateRemoteSessions("Remote Utils", result);
                         DebugLogEvidenceSummary("Remote Utils", remoteUtilitiesFiltered);
                         remoteUtilitiesDataTable = BuildRemoteAccessTable(remoteUtilitiesFiltered, includeSoftware: false);
                         remoteUtilitiesBindingSource.DataSource = remoteUtilitiesDataTable;
@@ -851,7 +849,7 @@ namespace WinLogAudit
                 case "OpenSSH":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "OpenSSH Sessions", tabText, result =>
                     {
-                        var openSSHFiltered = DeduplicateRemoteSessions("OpenSSH", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var openSSHFiltered = DeduplicateRemoteSessions("OpenSSH", result);
                         DebugLogEvidenceSummary("OpenSSH", openSSHFiltered);
                         openSSHDataTable = BuildRemoteAccessTable(openSSHFiltered, includeSoftware: false);
                         openSSHBindingSource.DataSource = openSSHDataTable;
@@ -862,7 +860,7 @@ namespace WinLogAudit
                 case "PsExec":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "PsExec Sessions", tabText, result =>
                     {
-                        var psExecFiltered = DeduplicateRemoteSessions("PsExec", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var psExecFiltered = DeduplicateRemoteSessions("PsExec", result);
                         DebugLogEvidenceSummary("PsExec", psExecFiltered);
                         psExecDataTable = BuildRemoteAccessTable(psExecFiltered, includeSoftware: false);
                         psExecBindingSource.DataSource = psExecDataTable;
@@ -873,7 +871,7 @@ namespace WinLogAudit
                 case "NableTakeControl":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "N-able Take Control Sessions", tabText, result =>
                     {
-                        var nableTakeControlFiltered = DeduplicateRemoteSessions("N-able Take Control", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var nableTakeControlFiltered = DeduplicateRemoteSessions("N-able Take Control", result);
                         DebugLogEvidenceSummary("N-able Take Control", nableTakeControlFiltered);
                         nableTakeControlDataTable = BuildRemoteAccessTable(nableTakeControlFiltered, includeSoftware: false);
                         nableTakeControlBindingSource.DataSource = nableTakeControlDataTable;
@@ -884,7 +882,7 @@ namespace WinLogAudit
                 case "SolarWindsDameware":
                     BindTaskResult(task as Task<List<RemoteAccessSession>>, "SolarWinds Dameware Sessions", tabText, result =>
                     {
-                        var solarFiltered = DeduplicateRemoteSessions("SolarWinds Dameware", result.Cast<WinLogAudit.Models.RemoteAccessSession>().ToList());
+                        var solarFiltered = DeduplicateRemoteSessions("SolarWinds Dameware", result);
                         DebugLogEvidenceSummary("SolarWinds Dameware", solarFiltered);
                         solarWindsDamewareDataTable = BuildRemoteAccessTable(solarFiltered, includeSoftware: false);
                         solarWindsDamewareBindingSource.DataSource = solarWindsDamewareDataTable;
@@ -904,7 +902,7 @@ namespace WinLogAudit
         private void ShowSourceLoadedCount(string sourceName, string tabText, int count)
         {
             loadedSources++;
-            DebugLog($"✓ {sourceName}: {count} result(s) loaded ({loadedSources}/{totalResultSources}).", false);
+            DebugLog($"✓ {sourceName}: {count} result(s) loaded ({loadedSources}/{totalResultSources}).");
 
             // Throttle the status refresh to keep the UI responsive while sources finish.
             int now = Environment.TickCount;
@@ -962,7 +960,7 @@ namespace WinLogAudit
                     }
                     catch (Exception ex)
                     {
-                        DebugLog($"⚠ Partial UI update failed for {sourceName}: {ex.Message}", false);
+                        DebugLog($"⚠ Partial UI update failed for {sourceName}: {ex.Message}");
                     }
                     finally
                     {
@@ -972,7 +970,7 @@ namespace WinLogAudit
                         completion.TrySetResult(true);
                     }
                 }));
-            }, System.Threading.CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+            }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         }
 
         // A warning caused by missing rights: EventLogReaderHelper reports a denied channel as

@@ -535,7 +535,7 @@ namespace WinLogAudit
 
             if (!IsSafeEvidencePath(path))
             {
-                DebugLog("Rejected unsafe evidence path: '" + path + "'", false);
+                DebugLog("Rejected unsafe evidence path: '" + path + "'");
                 lblStatus.Text = "Evidence path is invalid or unsafe.";
                 lblStatus.ForeColor = AccentRed;
                 MessageBox.Show("The evidence file path is invalid or contains unsafe characters and will not be opened.", "Invalid Path", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -554,7 +554,7 @@ namespace WinLogAudit
                         Arguments = "/select,\"" + path + "\"",
                         UseShellExecute = true
                     });
-                    DebugLog("Opened evidence file folder and selected file: " + path, false);
+                    DebugLog("Opened evidence file folder and selected file: " + path);
                     lblStatus.Text = "Opened evidence file location.";
                     lblStatus.ForeColor = AccentGreen;
                     return;
@@ -566,7 +566,7 @@ namespace WinLogAudit
                 if (!string.IsNullOrWhiteSpace(dir) && Directory.Exists(dir))
                 {
                     Process.Start(new ProcessStartInfo { FileName = dir, UseShellExecute = true });
-                    DebugLog("Opened evidence directory (file missing): " + dir, false);
+                    DebugLog("Opened evidence directory (file missing): " + dir);
                     lblStatus.Text = "Opened evidence directory (file no longer exists).";
                     lblStatus.ForeColor = AccentOrange;
                     return;
@@ -577,7 +577,7 @@ namespace WinLogAudit
             }
             catch (Exception ex)
             {
-                DebugLog("Failed to open evidence location '" + path + "': " + ex.Message, false);
+                DebugLog("Failed to open evidence location '" + path + "': " + ex.Message);
                 lblStatus.Text = "Failed to open evidence location.";
                 lblStatus.ForeColor = AccentRed;
             }

@@ -213,7 +213,7 @@ namespace WinLogAudit
 
             if (!_enableDetailedLogs)
             {
-                DebugLog("Detailed query logging disabled by default. Set WINLOGAUDIT_ENABLE_DETAILED_LOGS=1 to enable it.", false);
+                DebugLog("Detailed query logging disabled by default. Set WINLOGAUDIT_ENABLE_DETAILED_LOGS=1 to enable it.");
             }
         }
 
@@ -693,7 +693,7 @@ namespace WinLogAudit
             }
             catch (Exception ex)
             {
-                DebugLog("⚠ Failed to update tab info for '" + btn.Text + "': " + ex.Message, false);
+                DebugLog("⚠ Failed to update tab info for '" + btn.Text + "': " + ex.Message);
             }
         }
 
