@@ -716,10 +716,6 @@ namespace WinLogAudit.Helpers
                 // Any failure, including a missing message provider, yields an empty string.
                 return record.FormatDescription() ?? string.Empty;
             }
-            catch (EventLogException)
-            {
-                return string.Empty;
-            }
             catch
             {
                 return string.Empty;

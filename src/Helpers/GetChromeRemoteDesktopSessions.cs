@@ -134,9 +134,9 @@ namespace WinLogAudit.Helpers
                     }
                 }
             }
-            catch (System.Exception regEx)
+            catch (System.Exception ex)
             {
-                if (onWarning != null) onWarning("[Chrome RDP] Error accessing the Registry: " + regEx.Message);
+                if (onWarning != null) onWarning("[Chrome RDP] Error accessing the Registry: " + ex.Message);
             }
         }
 
@@ -170,7 +170,7 @@ namespace WinLogAudit.Helpers
             }
 
             System.Text.RegularExpressions.Match sessionIdMatch = System.Text.RegularExpressions.Regex.Match(description, @"chromoting_ftl_([0-9a-fA-F-]+)");
-            string key = (sessionIdMatch.Success ? sessionIdMatch.Groups[1].Value : null) ?? (record.RecordId?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? System.Guid.NewGuid().ToString());
+            string key = sessionIdMatch.Success ? sessionIdMatch.Groups[1].Value : (record.RecordId?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? System.Guid.NewGuid().ToString());
 
             WinLogAudit.Models.RemoteAccessSession session;
             if (!sessionMap.TryGetValue(key, out session))
@@ -214,7 +214,7 @@ namespace WinLogAudit.Helpers
                     session.Status = "Disconnected";
                     break;
                 case EventChannelInfo:
-                    System.Text.RegularExpressions.Match ipMatch = RegexRuipt.Match(description);
+                    System.Text.RegularExpressions.Match ipMatch = RegexIpAddress.Match(description);
                     if (ipMatch.Success)
                     {
                         session.RemoteIpAddress = ipMatch.Groups[1].Value;
@@ -235,8 +235,7 @@ namespace WinLogAudit.Helpers
                 default:
                     if (string.IsNullOrWhiteSpace(session.Status))
                     {
-                        string inferred = InferStatusFromMessage(description);
-                        session.Status = inferred;
+                        session.Status = InferStatusFromMessage(description);
                     }
                     break;
             }
@@ -245,8 +244,7 @@ namespace WinLogAudit.Helpers
             // contain enough evidence from the rendered text to infer state.
             if (string.IsNullOrWhiteSpace(session.Status))
             {
-                string inferred = InferStatusFromMessage(description);
-                session.Status = inferred;
+                session.Status = InferStatusFromMessage(description);
             }
         }
 
@@ -274,11 +272,11 @@ namespace WinLogAudit.Helpers
                 {
                     if (System.IO.Directory.Exists(dir))
                     {
-                        foreach (string filePath in WinLogAudit.Helpers.FileEncodingHelper.SafeEnumerateFiles(dir, "*.log", onWarning, default(System.Threading.CancellationToken)))
+                        foreach (string filePath in WinLogAudit.Helpers.FileEncodingHelper.SafeEnumerateFiles(dir, "*.log", onWarning))
                         {
                             AnalyzeLogFile(filePath, start, end, sessions);
                         }
-                        foreach (string filePath in WinLogAudit.Helpers.FileEncodingHelper.SafeEnumerateFiles(dir, "*.txt", onWarning, default(System.Threading.CancellationToken)))
+                        foreach (string filePath in WinLogAudit.Helpers.FileEncodingHelper.SafeEnumerateFiles(dir, "*.txt", onWarning))
                         {
                             AnalyzeLogFile(filePath, start, end, sessions);
                         }
@@ -355,7 +353,7 @@ namespace WinLogAudit.Helpers
                     session.Status = "Disconnected";
                 }
 
-                System.Text.RegularExpressions.Match ipMatch = RegexRuipt.Match(line);
+                System.Text.RegularExpressions.Match ipMatch = RegexIpAddress.Match(line);
                 if (ipMatch.Success)
                 {
                     session.RemoteIpAddress = ipMatch.Groups[1].Value;
@@ -419,9 +417,9 @@ namespace WinLogAudit.Helpers
             }
 
             // Chromium style "MMdd/HHmmss"
-            foreach (System.Text.RegularExpressions.Regex iso in ChromiumTimestampRegexes)
+            foreach (System.Text.RegularExpressions.Regex chromiumRegex in ChromiumTimestampRegexes)
             {
-                System.Text.RegularExpressions.Match chromiumMatch = iso.Match(line);
+                System.Text.RegularExpressions.Match chromiumMatch = chromiumRegex.Match(line);
                 if (chromiumMatch.Success)
                 {
                     try
@@ -481,7 +479,7 @@ namespace WinLogAudit.Helpers
             return "Unknown";
         }
 
-        private static readonly System.Text.RegularExpressions.Regex RegexRuipt =
+        private static readonly System.Text.RegularExpressions.Regex RegexIpAddress =
             new System.Text.RegularExpressions.Regex(@"(\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})", System.Text.RegularExpressions.RegexOptions.Compiled);
     }
 }

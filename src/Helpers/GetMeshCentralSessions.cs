@@ -19,7 +19,7 @@ namespace WinLogAudit.Helpers
         /// Failures in either source go to onWarning and do not stop the other source; onWarning
         /// may be null.
         /// </summary>
-        public static List<RemoteAccessSession> GetSessions(DateTime start, DateTime end, Action<string>? onWarning)
+        public static List<RemoteAccessSession> GetSessions(DateTime start, DateTime end, Action<string> onWarning)
         {
             var sessions = new List<RemoteAccessSession>();
 
@@ -40,7 +40,7 @@ namespace WinLogAudit.Helpers
                             Software = "MeshCentral",
                             StartTime = record.TimeCreated,
                             EventId = record.Id,
-                            LogSource = $"Application EventLog",
+                            LogSource = "Application EventLog",
                             MachineName = record.MachineName ?? Environment.MachineName
                         };
 
@@ -308,7 +308,7 @@ namespace WinLogAudit.Helpers
                         {
                             Software = "MeshCentral",
                             StartTime = timestamp,
-                            LogSource = $"MeshAgent Log File",
+                            LogSource = "MeshAgent Log File",
                             EvidenceFilePath = filePath,
                             MachineName = Environment.MachineName,
                             Status = "Connected"

@@ -153,8 +153,7 @@ namespace WinLogAudit.Helpers
             // Pairing runs over registry and log entries together, before trimming, so a
             // disconnect can still find its connect before out-of-range entries are removed.
             var paired = SessionCorrelator.PairDisconnects(sessions);
-            var filtered = SessionCorrelator.TrimToRange(paired, start, end);
-            return filtered;
+            return SessionCorrelator.TrimToRange(paired, start, end);
         }
 
         private static void ParseSplashtopLogFile(string filePath, DateTime start, DateTime end, List<RemoteAccessSession> sessions, Action<string> onWarning = null)

@@ -34,9 +34,9 @@ namespace WinLogAudit.Helpers
         /// </summary>
         private static readonly TimeSpan RegexMatchTimeout = TimeSpan.FromSeconds(1);
 
-        private const RegexOptions RegexOptions =
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase
-            | System.Text.RegularExpressions.RegexOptions.CultureInvariant;
+        private const RegexOptions FilterRegexOptions =
+            RegexOptions.IgnoreCase
+            | RegexOptions.CultureInvariant;
 
         private GridFilter(GridFilterMode mode, string term, string likeTerm, Regex regex, string error)
         {
@@ -95,10 +95,7 @@ namespace WinLogAudit.Helpers
             string pattern = rawText.Substring(RegexPrefix.Length);
             try
             {
-                var compiled = new Regex(pattern,
-                    System.Text.RegularExpressions.RegexOptions.IgnoreCase |
-                    System.Text.RegularExpressions.RegexOptions.CultureInvariant,
-                    RegexMatchTimeout);
+                var compiled = new Regex(pattern, FilterRegexOptions, RegexMatchTimeout);
                 return new GridFilter(GridFilterMode.Regex, pattern, null, compiled, null);
             }
             catch (ArgumentException ex)

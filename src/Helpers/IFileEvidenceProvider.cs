@@ -11,6 +11,6 @@ namespace WinLogAudit.Helpers
     internal interface IFileEvidenceProvider
     {
         string SourceName { get; }
-        List<RemoteAccessSession> GetSessions(DateTime start, DateTime end, Action<string>? onWarning);
+        List<RemoteAccessSession> GetSessions(DateTime start, DateTime end, Action<string> onWarning);
     }
 }

@@ -11,10 +11,10 @@ namespace WinLogAudit.Models
         public Guid Id { get; set; } = Guid.NewGuid();
 
         /// <summary>Event record ID inside the Event Log.</summary>
-        public Nullable<long> EventRecordId { get; set; }
+        public long? EventRecordId { get; set; }
 
         /// <summary>Timestamp when the logon event was created.</summary>
-        public Nullable<DateTime> LogonTime { get; set; }
+        public DateTime? LogonTime { get; set; }
 
         /// <summary>Name of the user account that logged on.</summary>
         public string UserName { get; set; } = string.Empty;
@@ -26,7 +26,7 @@ namespace WinLogAudit.Models
         public string AccountType { get; set; } = string.Empty;
 
         /// <summary>Logon type numeric code from Event ID 4624.</summary>
-        public Nullable<int> LogonType { get; set; }
+        public int? LogonType { get; set; }
 
         /// <summary>SID of the user account that logged on.</summary>
         public string UserSid { get; set; } = string.Empty;
@@ -65,7 +65,7 @@ namespace WinLogAudit.Models
         public string DisplayLogonType => FormatLogonType(LogonType);
 
         /// <summary>Human readable description of a 4624 logon type code, shared by the logon models.</summary>
-        internal static string FormatLogonType(Nullable<int> logonType) => logonType?.ToString() switch
+        internal static string FormatLogonType(int? logonType) => logonType?.ToString() switch
         {
             "2" => "Interactive (2)",
             "3" => "Network (3)",
@@ -102,6 +102,6 @@ namespace WinLogAudit.Models
         public int FailedLogonCount { get; set; }
 
         /// <summary>Timestamp of the most recent failed logon attempt (if any).</summary>
-        public Nullable<DateTime> LastFailedLogonTime { get; set; }
+        public DateTime? LastFailedLogonTime { get; set; }
     }
 }

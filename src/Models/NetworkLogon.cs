@@ -8,10 +8,10 @@ namespace WinLogAudit.Models
     public class NetworkLogon
     {
         /// <summary>Event record ID inside the Event Log.</summary>
-        public Nullable<long> EventRecordId { get; set; }
+        public long? EventRecordId { get; set; }
 
         /// <summary>Timestamp when the logon event was created.</summary>
-        public Nullable<DateTime> LogonTime { get; set; }
+        public DateTime? LogonTime { get; set; }
 
         /// <summary>Name of the user account that logged on.</summary>
         public string UserName { get; set; } = string.Empty;
@@ -23,7 +23,7 @@ namespace WinLogAudit.Models
         public string UserSid { get; set; } = string.Empty;
 
         /// <summary>Logon type numeric code from Event ID 4624.</summary>
-        public Nullable<int> LogonType { get; set; }
+        public int? LogonType { get; set; }
 
         /// <summary>Unique logon identifier assigned by the authentication package.</summary>
         public string LogonId { get; set; } = string.Empty;

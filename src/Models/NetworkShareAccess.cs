@@ -9,13 +9,13 @@ namespace WinLogAudit.Models
     public class NetworkShareAccess
     {
         /// <summary>Event record ID inside the Event Log.</summary>
-        public Nullable<long> EventRecordId { get; set; }
+        public long? EventRecordId { get; set; }
 
         /// <summary>Event ID of the record (5140 or 5145).</summary>
-        public Nullable<int> EventId { get; set; }
+        public int? EventId { get; set; }
 
         /// <summary>Timestamp when the access event was created.</summary>
-        public Nullable<DateTime> AccessTime { get; set; }
+        public DateTime? AccessTime { get; set; }
 
         /// <summary>Name of the account that accessed the share.</summary>
         public string UserName { get; set; } = string.Empty;

@@ -22,7 +22,7 @@ namespace WinLogAudit.Models
         public string ClientIpAddress { get; set; } = string.Empty;
 
         /// <summary>Source port of the RDP client, when the event reports one.</summary>
-        public Nullable<int> ClientPort { get; set; }
+        public int? ClientPort { get; set; }
 
         /// <summary>Computer name of the RDP client (never the server's own name).</summary>
         public string ClientComputerName { get; set; } = string.Empty;
@@ -34,7 +34,7 @@ namespace WinLogAudit.Models
         public string LogonGuid { get; set; } = string.Empty;
 
         /// <summary>Logon type numeric code from Event ID 4624 (10 or 12).</summary>
-        public Nullable<int> LogonType { get; set; }
+        public int? LogonType { get; set; }
 
         /// <summary>Logon process reported in the event.</summary>
         public string LogonProcess { get; set; } = string.Empty;
@@ -43,22 +43,22 @@ namespace WinLogAudit.Models
         public string AuthenticationPackage { get; set; } = string.Empty;
 
         /// <summary>Terminal Services session id from the LocalSessionManager events.</summary>
-        public Nullable<int> SessionId { get; set; }
+        public int? SessionId { get; set; }
 
         /// <summary>Timestamp of the Security 4624 logon event.</summary>
-        public Nullable<DateTime> LogonTime { get; set; }
+        public DateTime? LogonTime { get; set; }
 
         /// <summary>Timestamp of the RemoteConnectionManager 1149 network authentication.</summary>
-        public Nullable<DateTime> AuthenticationTime { get; set; }
+        public DateTime? AuthenticationTime { get; set; }
 
         /// <summary>Start of the session (logon, 1149 authentication or session manager event 21).</summary>
-        public Nullable<DateTime> SessionStartTime { get; set; }
+        public DateTime? SessionStartTime { get; set; }
 
         /// <summary>Time the session was disconnected (4779 or session manager event 24).</summary>
-        public Nullable<DateTime> DisconnectTime { get; set; }
+        public DateTime? DisconnectTime { get; set; }
 
         /// <summary>Time the session was logged off (4634 or 4647).</summary>
-        public Nullable<DateTime> LogoffTime { get; set; }
+        public DateTime? LogoffTime { get; set; }
 
         /// <summary>False once a disconnect or logoff was seen; a later reconnect sets it again.</summary>
         public bool IsActive { get; set; }
@@ -73,7 +73,7 @@ namespace WinLogAudit.Models
         public int FailedLogonCount { get; set; }
 
         /// <summary>Timestamp of the most recent failed logon attempt (if any).</summary>
-        public Nullable<DateTime> LastFailedLogonTime { get; set; }
+        public DateTime? LastFailedLogonTime { get; set; }
 
         /// <summary>Server that generated the event.</summary>
         public string ServerName { get; set; } = Environment.MachineName;
@@ -102,7 +102,7 @@ namespace WinLogAudit.Models
         /// when there is one, otherwise the disconnect of a session that is no longer active.
         /// A session still active (never ended, or reconnected) has no duration.
         /// </summary>
-        public Nullable<TimeSpan> Duration
+        public TimeSpan? Duration
         {
             get
             {

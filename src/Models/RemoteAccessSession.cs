@@ -23,10 +23,10 @@ namespace WinLogAudit.Models
         public string RemoteHostName { get; set; }
 
         /// <summary>The start date and time of the session.</summary>
-        public Nullable<DateTime> StartTime { get; set; }
+        public DateTime? StartTime { get; set; }
 
         /// <summary>The end date and time of the session.</summary>
-        public Nullable<DateTime> EndTime { get; set; }
+        public DateTime? EndTime { get; set; }
 
         /// <summary>Unique identification code of the session (GUID assigned locally).</summary>
         public string SessionId { get; set; }
@@ -71,7 +71,7 @@ namespace WinLogAudit.Models
         public string LogSource { get; set; }
 
         /// <summary>Event ID from Event Log if correlated.</summary>
-        public Nullable<Int32> EventId { get; set; }
+        public int? EventId { get; set; }
 
         /// <summary>Machine name where the session occurred.</summary>
         public string MachineName { get; set; }
@@ -80,7 +80,7 @@ namespace WinLogAudit.Models
         public string EvidenceFilePath { get; set; }
 
         /// <summary>Calculated duration of the session if both start and end times are available.</summary>
-        public Nullable<TimeSpan> Duration
+        public TimeSpan? Duration
         {
             get
             {
