@@ -183,8 +183,8 @@ namespace WinLogAudit.Helpers
 
                     var lower = line.ToLowerInvariant();
                     // Disconnect is tested first because every disconnect keyword that contains
-                    // "connect" would also match the connect test; the connect test then excludes it, so a
-                    // line like "client disconnected" is never counted as a connect.
+                    // "connect" would also match the connect test; its !isDisconnect then excludes it, so
+                    // a line like "client disconnected" is never counted as a connect.
                     bool isDisconnect = lower.Contains("disconnect") || lower.Contains("session end") || lower.Contains("logout") || lower.Contains("remote access stop");
                     // Plain "connect" is a substring match, so words such as "connection" or
                     // "reconnect" also mark a line as a connect event.
